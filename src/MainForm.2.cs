@@ -65,22 +65,7 @@ partial class MainForm : Form {
         // the notification area.
         FormClosed += (s2, e2) => { try { tray.Visible = false; tray.Dispose(); } catch { } };
 
-        // Only Windows shutdown, Task Manager and Application.Exit closes pass through; any other
-        // reason, such as the title-bar close button, is cancelled and the window is hidden. The
-        // handler contains no await, so e.Cancel is already set when the handler returns.
-        FormClosing += async (s, e) => {
-            if (e.CloseReason == CloseReason.WindowsShutDown
-                || e.CloseReason == CloseReason.TaskManagerClosing
-                || e.CloseReason == CloseReason.ApplicationExitCall) return;
-            e.Cancel = true;
-            Hide();
-            // The balloon is requested for 3000 milliseconds and tells the user how to really
-            // exit.
-            tray.ShowBalloonTip(3000, "RendaLix Logger",
-                L.T("در حال اجرا در ناحیهٔ اعلان — برای خروج واقعی روی آیکن راست‌کلیک کنید.",
-                    "Running in the notification area — right-click the icon to exit."),
-                ToolTipIcon.Info);
-        };
+        FormClosing += OnFormClosing;
     }
 
     // ---------------- زبان ----------------
@@ -254,11 +239,11 @@ partial class MainForm : Form {
     enum Kind { Normal, Primary, Danger }
 
     /// <summary>
-    /// Creates a flat, auto-sized button in one of three looks. Buttons made with needDev are
+    /// Creates a flat, auto-sized button in one of three looks. Buttons made with enable are
     /// collected in devOnly, and since BuildUI resets that list, it only ever holds buttons of the
     /// current build.
     /// </summary>
-    Button Btn(string text, EventHandler h, bool needDev, Kind kind = Kind.Normal)
+    Button Btn(string text, EventHandler h, bool enable, Kind kind = Kind.Normal)
     {
         var b = new Button {
             // در WinForms هر & یک نشانهٔ میان‌بر است
@@ -281,7 +266,7 @@ partial class MainForm : Form {
             b.FlatAppearance.MouseOverBackColor = Theme.RedSoft;
         }
         b.Click += h;
-        if (needDev) devOnly.Add(b);
+        if (enable) devOnly.Add(b);
         return b;
     }
 
@@ -389,14 +374,14 @@ partial class MainForm : Form {
         };
         devRows.Edit += addr => { if (seen.TryGetValue(addr, out AdvInfo a)) EditName(a); };
         // Opening from the side panel first selects the device, then runs the download through
-        // Guard with a busy label. After ConnectAndDumpAsync, the progress is reset, the status
+        // RunOp with a busy label. After DownloadNow, the progress is reset, the status
         // set to Ready and the data shown.
         devRows.Opened += addr => {
             if (!seen.TryGetValue(addr, out AdvInfo a)) return;
             SelectDevice(a, true);
-            Guard(L.T("دریافتِ داده…", "Downloading…"), async () => {
+            RunOp(L.T("دریافتِ داده…", "Downloading…"), async () => {
                 SetStatus(L.T("در حال خواندنِ حافظهٔ", "Reading the memory of") + " " + a.Name + " … " + L.T("تا ییک دقیقه صبر کنید", "this takes up to a minute"));
-                await ConnectAndDumpAsync(this, a);
+                await DownloadNow();
                 SetProgress(0);
                 SetStatus(L.T("آماده", "Ready"));
                 ShowData();

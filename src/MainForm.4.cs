@@ -42,6 +42,79 @@ namespace MiviVo
             finally { SetBusy(false, null); }
         }
 
+        // a device button's handler: runs f as one operation once the current device has a link
+        EventHandler DevAction(string what, Func<Task> f)
+        {
+            return async (s, e) => await RunOp(what, async () => { if (await EnsureLink()) await f(); });
+        }
+
+        // true when the current device has an open link, opening one (and making it current) if not
+        async Task<bool> EnsureLink()
+        {
+            if (cur == null) return false;
+            if (link != null && link.Connected) return true;
+            Link l = await OpenLink(cur, false, pwd);
+            if (l == null) return false;
+            link = l;
+            pwd = l.Pwd;
+            return true;
+        }
+
+        // command 7: 1 keeps the link, 0 releases it; then the password in ASCII, or four 0xFF
+        static byte[] KeepPayload(bool keep, string pw)
+        {
+            var b = new List<byte> { (byte)(keep ? 1 : 0) };
+            b.AddRange(string.IsNullOrEmpty(pw) ? new byte[] { 0xFF, 0xFF, 0xFF, 0xFF } : Encoding.ASCII.GetBytes(pw));
+            return b.ToArray();
+        }
+
+        // null for exactly four digits, else the message the prompt shows
+        static string ValidPwd(string s)
+        {
+            return System.Text.RegularExpressions.Regex.IsMatch(s, "^[0-9]{4}$") ? null : L.T("رمز باید ۴ رقم باشد", "Password must be 4 digits");
+        }
+
+        // the current time as four big-endian Unix seconds
+        static byte[] TimePayload()
+        {
+            var b = new List<byte>();
+            Proto.Put32(b, Proto.NowUnix());
+            return b.ToArray();
+        }
+
+        void SetProgress(int v) { prog.Value = Math.Max(prog.Minimum, Math.Min(prog.Maximum, v)); }
+
+        // a realtime frame: temperature as in the advertisement, humidity, battery
+        void OnRealtime(Link l, byte[] body)
+        {
+            AdvInfo a;
+            if (body.Length < 4 || !seen.TryGetValue(l.Addr, out a)) return;
+            bool f;
+            a.Temp = Proto.AdvTemp(Proto.U16(body, 0), out f); a.Fahr = f;
+            if (Proto.HasHumidity(a.Model)) a.Hum = body[2];
+            a.Batt = body[3];
+            a.HasData = true; a.Seen = DateTime.Now;
+            AppendLive(a);
+            UpsertScan(a);
+            if (a == cur) RefreshDevInfo();
+        }
+
+        // the connection dropped without Close
+        void OnLost(Link l)
+        {
+            Link x;
+            if (links.TryGetValue(l.Addr, out x) && x == l) links.Remove(l.Addr);
+            if (link == l) link = null;
+            l.Close();
+            string msg = L.T("اتصالِ بلوتوث با دستگاه قطع شد", "Bluetooth connection to the device was lost");
+            AddLog(msg);
+            SetStatus(msg);
+            AdvInfo a;
+            if (seen.TryGetValue(l.Addr, out a)) UpsertScan(a);
+            UpdateButtons();
+            RefreshDevInfo();
+        }
+
         async Task DownloadNow()
         {
             // Downloads only when EnsureLink reports a usable link.
@@ -134,6 +207,8 @@ namespace MiviVo
                 // A link is registered only after the device has accepted it.
                 links[a.Addr] = l;
                 NoteConnected(a);
+                // a manual connect is remembered, so TryAutoConnect brings the logger back later
+                if (!auto && autoSerials.Add(SerialOf(a))) SaveAuto();
                 UpsertScan(a);
                 UpdateShowcase();
                 return l;

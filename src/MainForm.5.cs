@@ -10,6 +10,7 @@
 using MiviVo;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
@@ -107,6 +108,21 @@ namespace MiviVo
                 Err(L.T("همهٔ داده\u200Cها نرسید. دوباره «دریافتِ داده\u200Cهای جدید» را بزنید تا باقی بیاید.",
                         "Not all records arrived. Press “Download new data” again to fetch the rest."));
         }
+        /// <summary>
+        /// Keeps the stored session before it is replaced: the device file moves beside itself to
+        /// a name dated by the session's start (or now), with a counter so no earlier archive is
+        /// overwritten.
+        /// </summary>
+        void Archive(string file, Session old)
+        {
+            string stem = Path.Combine(Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file) + "_"
+                + (old.Start > 0 ? Proto.FromUnix(old.Start) : DateTime.Now).ToString("yyyyMMdd_HHmmss", IC));
+            string dst = stem + ".csv";
+            for (int i = 2; File.Exists(dst); i++) dst = stem + "_" + i + ".csv";
+            if (File.Exists(file)) File.Move(file, dst); else Store.Save(dst, old);
+            AddLog("archived: " + dst);
+        }
+
         async Task SyncClock()
         {
             // The status changes only when AckOk accepts the reply.

@@ -133,6 +133,61 @@ namespace MiviVo
             devRows.Invalidate();
         }
 
+        /// <summary>
+        /// Fills the device tab's side panel for cur: the three big readings and the information
+        /// rows, the last ones from prm when the parameters are known. With no device it clears.
+        /// </summary>
+        void RefreshDevInfo()
+        {
+            if (lvInfo == null) return;
+            lvInfo.BeginUpdate();
+            lvInfo.Items.Clear();
+            bool has = cur != null && cur.HasData;
+            Big(lblTemp, has ? Proto.N(cur.Temp) + (cur.Fahr ? "°F" : "°C") : "—", cur == null || has ? L.T("دما", "Temp") : L.T("در انتظارِ سیگنال…", "Waiting for signal…"));
+            Big(lblHum, has && cur.Hum >= 0 ? cur.Hum + "%" : "—", L.T("رطوبت", "Humidity"));
+            Big(lblBatt, has && cur.Batt >= 0 ? cur.Batt + "%" : "—", L.T("باتری", "Battery"));
+            if (cur != null)
+            {
+                Func<short?, string> c = v => v.HasValue ? Proto.N(Proto.F10ToC(v.Value)) : "—";
+                AddInfo(L.T("نام", "Name"), !string.IsNullOrEmpty(curName) ? curName : Alias(cur) ?? cur.Name);
+                AddInfo(L.T("مدل", "Model"), Proto.ModelName(cur.Model));
+                AddInfo(L.T("سریال", "Serial No."), SerialOf(cur));
+                AddInfo("MAC", cur.Mac);
+                AddInfo(L.T("اتصال", "Link"), links.ContainsKey(cur.Addr) ? L.T("● متصل (بلوتوث)", "● Connected (Bluetooth)")
+                    : cur.Usb ? L.T("🔌 اتصالِ USB", "🔌 USB connected") : L.T("○ قطع", "○ Disconnected"));
+                if (cur.HasData)
+                {
+                    AddInfo(L.T("وضعیت", "Status"), Proto.StatusText(cur.Status));
+                    AddInfo(L.T("آلارم", "Alarm"), Proto.AlarmText(cur.Flags));
+                    AddInfo(L.T("تعدادِ آلارم", "Alarm count"), cur.AlarmCount.ToString(IC));
+                }
+                AddInfo(L.T("فریمور", "Firmware"), cur.Fw);
+                AddInfo(L.T("شروعِ ضبط", "Recording start"), cur.StartTs > 0 ? Proto.Fmt(Proto.FromUnix(cur.StartTs)) : "—");
+                if (prm != null)
+                {
+                    AddInfo(L.T("فاصلهٔ ضبط", "Interval"), prm.Interval + L.T(" دقیقه", " min"));
+                    AddInfo(L.T("تأخیرِ شروع", "Start delay"), prm.Delay + L.T(" دقیقه", " min"));
+                    AddInfo(L.T("ظرفیت", "Capacity"), prm.MaxCount.ToString("N0", IC) + L.T(" رکورد / ", " records / ") + prm.Days + L.T(" روز", " days"));
+                    AddInfo(L.T("حدِ دما", "Temp limits"), prm.LoF10 == null && prm.HiF10 == null ? L.T("ندارد", "None") : c(prm.LoF10) + " … " + c(prm.HiF10) + " °C");
+                    AddInfo(L.T("حدِ رطوبت", "Hum limits"), prm.LoHum == null && prm.HiHum == null ? L.T("ندارد", "None")
+                        : (prm.LoHum.HasValue ? prm.LoHum.ToString() : "—") + " … " + (prm.HiHum.HasValue ? prm.HiHum.ToString() : "—") + " %");
+                }
+            }
+            lvInfo.EndUpdate();
+        }
+
+        /// <summary>
+        /// Whether the showcase's alarm LED is lit: null without a device or a reading, true for
+        /// reported alarm bits or a reading outside the limits known for the device.
+        /// </summary>
+        bool? AlarmNow(AdvInfo x)
+        {
+            if (x == null || !x.HasData) return null;
+            DevParams p;
+            double c = x.Fahr ? (x.Temp - 32) * 5 / 9 : x.Temp;
+            return x.AlarmBits != 0 || prmOf.TryGetValue(x.Addr, out p) && p.Temp(c).Outside;
+        }
+
         void AddInfo(string k, string v) { lvInfo.Items.Add(new ListViewItem(new[] { k, v ?? "" })); }
 
         // ---- chart ----

@@ -16,6 +16,7 @@ using System.Text;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using Windows.Devices.Bluetooth.Advertisement;
+using Windows.Storage.Streams;
 
 namespace MiviVo {
     internal partial class MainForm : Form {
@@ -30,39 +31,39 @@ namespace MiviVo {
         /// Every known device by address; LoadKnown fills it from devices.txt and appends to
         /// foundOrder.
         /// </summary>
-        private readonly Dictionary<ulong, AdvInfo> seen;
-        private readonly List<ulong> foundOrder;
-        private readonly Dictionary<ulong, Session> usbSessions;
+        private readonly Dictionary<ulong, AdvInfo> seen = new Dictionary<ulong, AdvInfo>();
+        private readonly List<ulong> foundOrder = new List<ulong>();
+        private readonly Dictionary<ulong, Session> usbSessions = new Dictionary<ulong, Session>();
         /// <summary>
         /// Live readings per address from AppendLive, at most one per 5 seconds and at most 5000
         /// per device.
         /// </summary>
-        private readonly Dictionary<ulong, List<Rec>> liveBuf;
+        private readonly Dictionary<ulong, List<Rec>> liveBuf = new Dictionary<ulong, List<Rec>>();
         /// <summary>
         /// Serials, as made by SerialOf, that TryAutoConnect will connect; persisted to
         /// autoconnect.txt.
         /// </summary>
-        private readonly HashSet<string> autoSerials;
+        private readonly HashSet<string> autoSerials = new HashSet<string>();
         /// <summary>
         /// Time of the last auto-connect attempt per address, so a device is retried no sooner than
         /// 20 seconds later.
         /// </summary>
-        private readonly Dictionary<ulong, DateTime> lastAutoTry;
+        private readonly Dictionary<ulong, DateTime> lastAutoTry = new Dictionary<ulong, DateTime>();
         /// <summary>
         /// Last flags and start string logged per address; LogState writes only when it changes.
         /// </summary>
-        private readonly Dictionary<ulong, string> lastState;
-        private List<string> connOrder;
+        private readonly Dictionary<ulong, string> lastState = new Dictionary<ulong, string>();
+        private List<string> connOrder = new List<string>();
         /// <summary>
         /// Serial to user name, read from and written to names.txt.
         /// </summary>
-        private readonly Dictionary<string, string> aliases;
+        private readonly Dictionary<string, string> aliases = new Dictionary<string, string>();
         /// <summary>
         /// The selected device's entry in links, or null; IdleDisconnect clears it when that link
         /// is closed.
         /// </summary>
         private Link link;
-        private readonly Dictionary<ulong, Link> links;
+        private readonly Dictionary<ulong, Link> links = new Dictionary<ulong, Link>();
         /// <summary>
         /// cur, pwd, prm and data are assigned together by SelectDevice, and curName is reset
         /// there.
@@ -71,13 +72,13 @@ namespace MiviVo {
         private string curName;
         private string pwd;
         private DevParams prm;
-        private Session data;
+        private Session data = new Session();
         private bool busy;
-        private bool autoDl;
+        private bool autoDl = true;
         private DateTime lastAutoDl;
         private int tick;
         private string usbSig;
-        private readonly StringBuilder logSb;
+        private readonly StringBuilder logSb = new StringBuilder();
         /// <summary>
         /// Every data file lives in this path's directory.
         /// </summary>
@@ -90,7 +91,7 @@ namespace MiviVo {
         private ListView lvScan;
         private ListView lvInfo;
         private ListView lvUsb;
-        private readonly Dictionary<ulong, ListViewItem> lvItems;
+        private readonly Dictionary<ulong, ListViewItem> lvItems = new Dictionary<ulong, ListViewItem>();
         private Button bScan;
         private Button bConnect;
         private CheckBox chAll;
@@ -125,9 +126,153 @@ namespace MiviVo {
         /// Parameters per address, filled by LoadSavedParams; SelectDevice copies the selected one
         /// into prm.
         /// </summary>
-        private readonly Dictionary<ulong, DevParams> prmOf;
+        private readonly Dictionary<ulong, DevParams> prmOf = new Dictionary<ulong, DevParams>();
 
         public MainForm() : this(false) {
+        }
+
+        /// <summary>
+        /// Starts an active scan whose advertisements go to OnAdvertisement and whose stop goes to
+        /// OnWatcherStopped; a call while scanning changes nothing.
+        /// </summary>
+        private void StartScan() {
+            if (scanning)
+                return;
+            wantScan = true;
+            watcher = new BluetoothLEAdvertisementWatcher { ScanningMode = BluetoothLEScanningMode.Active };
+            watcher.Received += OnAdvertisement;
+            watcher.Stopped += OnWatcherStopped;
+            watcher.Start();
+            scanning = true;
+            UpdateScanButton();
+            SetStatus(null);
+        }
+
+        /// <summary>
+        /// The handlers are removed before Stop, so OnWatcherStopped does not restart this scan.
+        /// </summary>
+        private void StopScan() {
+            wantScan = false;
+            if (watcher != null) {
+                watcher.Received -= OnAdvertisement;
+                watcher.Stopped -= OnWatcherStopped;
+                watcher.Stop();
+                watcher = null;
+            }
+            scanning = false;
+            UpdateScanButton();
+            SetStatus(null);
+        }
+
+        private void UpdateScanButton() {
+            if (bScan != null)
+                bScan.Text = scanning ? L.T("⏸ توقفِ اسکن", "⏸ Stop scan") : L.T("▶ شروعِ اسکن", "▶ Start scan");
+        }
+
+        /// <summary>
+        /// Runs on the watcher's thread: the manufacturer-specific section (type 0xFF) is the frame
+        /// ParseAdv reads, and everything else happens on the UI thread through Ui_.
+        /// </summary>
+        private void OnAdvertisement(BluetoothLEAdvertisementWatcher w, BluetoothLEAdvertisementReceivedEventArgs e) {
+            byte[] raw = new byte[0];
+            foreach (BluetoothLEAdvertisementDataSection sec in e.Advertisement.DataSections)
+                if (sec.DataType == 0xFF) {
+                    raw = new byte[sec.Data.Length];
+                    DataReader.FromBuffer(sec.Data).ReadBytes(raw);
+                }
+            ulong addr = e.BluetoothAddress;
+            short rssi = e.RawSignalStrengthInDBm;
+            string name = e.Advertisement.LocalName;
+            Ui_(() => {
+                AdvInfo a;
+                bool isNew = !seen.TryGetValue(addr, out a);
+                if (isNew)
+                    a = new AdvInfo { Addr = addr, Mac = Proto.MacOf(addr) };
+                a.Rssi = rssi;
+                if (!string.IsNullOrEmpty(name))
+                    a.Name = name;
+                a.Seen = DateTime.Now;
+                a.RawHex = Proto.Hex(raw);
+                Proto.ParseAdv(raw, a);
+                if (isNew)
+                    seen[addr] = a;
+                if (a.IsLogger) {
+                    if (!foundOrder.Contains(addr)) {
+                        foundOrder.Add(addr);
+                        RememberDevice(a);
+                    }
+                    LogState(a, "adv");
+                    AppendLive(a);
+                }
+                UpsertScan(a);
+                if (a == cur)
+                    RefreshDevInfo();
+                UpdateShowcase();
+            });
+        }
+
+        /// <summary>
+        /// Adds or updates the device's row in the thirteen columns of BuildScanTab; a row is
+        /// changed in place, so the selection stays. Non-loggers are listed only with showAll.
+        /// </summary>
+        private void UpsertScan(AdvInfo a) {
+            if (lvScan == null || !a.IsLogger && !showAll)
+                return;
+            string status = UsbOnly(a) ? "🔌 USB" : links.ContainsKey(a.Addr) ? L.T("● متصل", "● Connected")
+                : a.IsLogger && a.HasData ? Proto.StatusText(a.Status) : "—";
+            string[] cols = {
+                DisplayName(a), a.IsLogger ? Proto.ModelName(a.Model) : "", a.Mac,
+                a.HasData ? Proto.N(a.Temp) + (a.Fahr ? "°F" : "°C") : "—",
+                a.Hum >= 0 ? a.Hum + "%" : "—",
+                a.Batt >= 0 ? a.Batt + "%" : "—",
+                status,
+                a.IsLogger && a.HasData ? Proto.AlarmText(a.Flags) : "",
+                a.StartTs > 0 ? Proto.Fmt(Proto.FromUnix(a.StartTs)) : "—",
+                a.Rssi.ToString(IC), a.Fw,
+                a.Seen == DateTime.MinValue ? "—" : a.Seen.ToString("HH:mm:ss", IC),
+                a.RawHex };
+            ListViewItem it;
+            if (!lvItems.TryGetValue(a.Addr, out it)) {
+                it = new ListViewItem(cols) { Tag = a };
+                lvScan.Items.Add(it);
+                lvItems[a.Addr] = it;
+                return;
+            }
+            it.Tag = a;
+            for (int i = 0; i < cols.Length; i++)
+                if (it.SubItems[i].Text != cols[i])
+                    it.SubItems[i].Text = cols[i];
+        }
+
+        private void ConnectSelected() {
+            AdvInfo a = SelectedAdv();
+            if (a == null || !a.IsLogger) {
+                Err(L.T("اول یک دستگاه را از لیست انتخاب کنید", "Select a device first"));
+                return;
+            }
+            Connect(a, false);
+        }
+
+        /// <summary>
+        /// The one-second timer: auto-connect and idle disconnect throttle themselves, keep-alives
+        /// go out every 5 ticks, USB drives are checked every 3, and Auto download fetches new data
+        /// no more often than the recording interval (at least a minute).
+        /// </summary>
+        private void OnTick(object sender, EventArgs e) {
+            tick++;
+            TryAutoConnect();
+            IdleDisconnect();
+            if (tick % 5 == 0)
+                foreach (Link l in links.Values.ToList())
+                    l.KeepAlive(KeepPayload(true, l.Pwd));
+            if (tick % 3 == 0)
+                ScanUsb();
+            UpdateShowcase();
+            if (autoDl && link != null && cur != null && !busy
+                && (DateTime.Now - lastAutoDl).TotalMinutes >= Math.Max(1, prm != null ? prm.Interval : 1)) {
+                lastAutoDl = DateTime.Now;
+                RunOp(L.T("دریافتِ دادهٔ جدید…", "Fetching new data…"), () => Download(false));
+            }
         }
 
         /// <summary>

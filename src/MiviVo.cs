@@ -15,8 +15,6 @@ namespace MiviVo
 {
     internal partial class MainForm : Form
     {
-        private enum Kind { Normal, Primary, Danger }
-
         /// <summary>
         /// Asks for confirmation up to three times and returns early at each refusal, so nothing is
         /// erased until the user has accepted every prompt. It downloads and stores new records
@@ -110,6 +108,8 @@ namespace MiviVo
     }
 
     // ---------- Localization ----------
+    enum Lang { En, Fa, Ar, Ur }
+
     // Persian and English text is written in each T() call; Arabic and Urdu
     // are looked up by the English text.
     static class L
@@ -215,6 +215,17 @@ namespace MiviVo
         public int? HiHum;
         public int? LoHum;
         public int Delay;
+
+        public struct TempCheck { public bool Outside; }
+        /// <summary>
+        /// Outside means strictly above the high or strictly below the low limit, both converted
+        /// with Proto.F10ToC; a missing limit is ignored, as in the grid and Store.Report.
+        /// </summary>
+        public TempCheck Temp(double celsius)
+        {
+            return new TempCheck { Outside = (HiF10.HasValue && celsius > Proto.F10ToC(HiF10.Value))
+                || (LoF10.HasValue && celsius < Proto.F10ToC(LoF10.Value)) };
+        }
     }
 
     class HistResult

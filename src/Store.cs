@@ -304,13 +304,13 @@ namespace MiviVo
             var lines0 = File.ReadAllLines(path, Encoding.UTF8);
             if (lines0.Take(10).Any(x => x.StartsWith("DATA REPORT", StringComparison.OrdinalIgnoreCase)))
             {
-                var s = ImportDataReport(lines0);
+                var rep = ImportDataReport(lines0);
                 // An empty USB report throws with a readable message instead of returning a
                 // session with no records.
-                if (s.Recs.Count == 0) throw new Exception(L.T(
+                if (rep.Recs.Count == 0) throw new Exception(L.T(
                     "این گزارشِ USB هیچ رکوردی ندارد (Data Points: 0). احتمالاً ضبط قبل از پایانِ تأخیرِ شروع متوقف شده است.",
                     "This USB report contains no records (Data Points: 0). Recording was probably stopped before the start delay elapsed."));
-                return s;
+                return rep;
             }
             var lines = lines0.Where(x => x.Trim().Length > 0).ToArray();
             if (lines.Length < 2) throw new Exception(L.T("فایل خالی است", "File is empty"));
@@ -398,7 +398,7 @@ namespace MiviVo
             sb.Append("@media print{body{padding:0}h2{-webkit-print-color-adjust:exact;print-color-adjust:exact}}");
             sb.Append("</style></head><body><main>");
 
-            sb.Append("<div class='head'><img src='").Append(Brand.LogoDataUri).Append("' alt='RendaLix'><div class='t'><h1>DATA REPORT</h1><small>").Append(E(L.T("گزارشِ دما و رطوبت", "Temperature & humidity report"))).Append(" — ").Append(E(s.Name)).Append("</small></div></div>");
+            sb.Append("<div class='head'><img src='").Append(Theme.LogoDataUri).Append("' alt='RendaLix'><div class='t'><h1>DATA REPORT</h1><small>").Append(E(L.T("گزارشِ دما و رطوبت", "Temperature & humidity report"))).Append(" — ").Append(E(s.Name)).Append("</small></div></div>");
 
             sb.Append("<h2>").Append(E(L.T("اطلاعاتِ دستگاه", "Device information"))).Append("</h2>");
             sb.Append("<div><table class='kv'>");
