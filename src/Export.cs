@@ -14,8 +14,8 @@ namespace MiviVo
 {
     /// <summary>
     /// Writes a session as an .xlsx workbook (EPPlus 4.5, LGPL) with a native line chart, or as a
-    /// PDF printed from Store.Report by a headless Edge or Chromium. Nothing here measures text,
-    /// so no column AutoFit: it needs System.Drawing fonts, which are unreliable under Mono.
+    /// PDF printed from Store.Report by a headless Edge or Chromium. Column widths are fixed: no
+    /// AutoFit, which measures text with System.Drawing fonts, unreliable under Mono.
     /// </summary>
     internal static class Export
     {
@@ -78,6 +78,8 @@ namespace MiviVo
                     ch.Title.Text = s.Name.Length > 0 ? s.Name : L.T("دما", "Temp");
                     ch.SetPosition(1, 0, hdr.Count + 1, 0); ch.SetSize(900, 420);
                     ch.Legend.Position = eLegendPosition.Bottom;
+                    // Missing humidity is bridged, as in the report's chart (not drawn as 0 %).
+                    ch.DisplayBlanksAs = eDisplayBlanksAs.Span;
                     ch.YAxis.Title.Text = hdr[2];
                     var x = d.Cells[2, 2, n, 2];
                     Action<ExcelChart, int, Color, double> S = (c, col, k, w) =>

@@ -4,9 +4,9 @@
  * for IAsyncOperation<T>. BLE_SIM names a text file, one logger a line (# lines skipped):
  *   MAC model name password flags start interval temp hum batt records
  *   A1B2C3D4E5F6 93 Fridge-1 - 01 1765000000 5 4.5 55 90 4.1/55,4.3/56,4.6/57
- * Without the file there is no radio. A running watcher hears each logger once a second; a
- * connected logger answers written frames with notifications from its own state, which lasts for
- * the process (another BLE_SIM path loads afresh). Events fire on pool threads.
+ * Without the file there is no radio. Loggers advertise once a second to a running watcher and
+ * answer written frames with notifications from their own state, which lasts for the process
+ * (another BLE_SIM path loads afresh). Events fire on pool threads.
  */
 using System;
 using System.Collections.Generic;
@@ -52,10 +52,7 @@ namespace Windows.Devices.Bluetooth {
     public enum BluetoothCacheMode { Cached, Uncached }
     public enum BluetoothError { Success, RadioNotAvailable, ResourceInUse, DeviceNotConnected, OtherError, DisabledByPolicy, NotSupported, DisabledByUser, ConsentRequired, TransportNotSupported }
 
-    public sealed class BluetoothDeviceId {
-        internal BluetoothDeviceId(string id) { Id = id; }
-        public string Id { get; private set; }
-    }
+    public sealed class BluetoothDeviceId { internal BluetoothDeviceId() { } }
 
     public sealed class BluetoothLEDevice : IDisposable {
         internal readonly SimLogger Sim;
@@ -63,18 +60,18 @@ namespace Windows.Devices.Bluetooth {
         internal byte Ver = 0xE1;
         internal Timer Live;
         readonly GattDeviceService svc;
-        BluetoothLEDevice(SimLogger s) { Sim = s; BluetoothDeviceId = new BluetoothDeviceId("BluetoothLE#" + s.Addr.ToString("x12")); svc = new GattDeviceService(this); }
+        BluetoothLEDevice(SimLogger s) { Sim = s; BluetoothDeviceId = new BluetoothDeviceId(); svc = new GattDeviceService(this); }
 
         public static Task<BluetoothLEDevice> FromBluetoothAddressAsync(ulong bluetoothAddress) {
             return Task.Run(() => { var s = SimLogger.Find(bluetoothAddress); return s == null ? null : new BluetoothLEDevice(s); });
         }
-        public BluetoothDeviceId BluetoothDeviceId { get; private set; }
+        public BluetoothDeviceId BluetoothDeviceId { get; }
         public BluetoothConnectionStatus ConnectionStatus { get { return Closed ? BluetoothConnectionStatus.Disconnected : BluetoothConnectionStatus.Connected; } }
-#pragma warning disable 67 // no link drop is simulated, so nothing raises it
+#pragma warning disable 67 // no drop is simulated
         public event TypedEventHandler<BluetoothLEDevice, object> ConnectionStatusChanged;
 #pragma warning restore 67
         public Task<GattDeviceServicesResult> GetGattServicesAsync(BluetoothCacheMode cacheMode) {
-            return Task.FromResult(new GattDeviceServicesResult(Closed ? GattCommunicationStatus.Unreachable : GattCommunicationStatus.Success, new[] { svc }));
+            return Task.FromResult(new GattDeviceServicesResult(GattCommunicationStatus.Success, new[] { svc }));
         }
         public void Dispose() { Closed = true; lock (this) { if (Live != null) Live.Dispose(); Live = null; } }
     }
@@ -106,7 +103,7 @@ namespace Windows.Devices.Bluetooth {
                         flags = (byte)(byte.Parse(f[4], hx) & 0xF7), start = uint.Parse(f[5]), fileIv = int.Parse(f[6]), temp = double.Parse(f[7], ic),
                         hum = int.Parse(f[8]), batt = int.Parse(f[9]) };
                     if (f[10] != "-")
-                        foreach (var r in f[10].Split(',')) { var v = r.Split('/'); s.ts.Add(double.Parse(v[0], ic)); s.hs.Add(int.Parse(v[1])); }
+                        foreach (var r in f[10].Split(',')) { var v = r.Split('/'); s.ts.Add(double.Parse(v[0], ic)); s.hs.Add(v.Length > 1 ? int.Parse(v[1]) : -1); }
                     s.Defaults(); l.Add(s);
                 } catch (Exception e) { throw new FormatException("BLE_SIM: bad line: " + line, e); }
             }
@@ -147,9 +144,7 @@ namespace Windows.Devices.Bluetooth {
             }
         }
 
-        internal static byte[] Frame(byte ver, byte fid, byte[] body) {
-            var f = new List<byte> { 0x55, ver, fid, (byte)body.Length }; f.AddRange(body); return f.ToArray();
-        }
+        internal static byte[] Frame(byte ver, byte fid, byte[] body) { var f = new List<byte> { 0x55, ver, fid, (byte)body.Length }; f.AddRange(body); return f.ToArray(); }
 
         // the reply bodies for one command, in order
         internal List<byte[]> Handle(byte fid, byte[] d) {
@@ -157,15 +152,10 @@ namespace Windows.Devices.Bluetooth {
             lock (this) {
                 int st = flags & 7;
                 switch (fid) {
-                    case 0x07:
-                        if (d.Length > 0 && d[0] != 0 && Pwd != null && (d.Length < 5 || Encoding.ASCII.GetString(d, 1, 4) != Pwd)) ack = 2;
-                        break;
+                    case 0x07: if (d.Length > 0 && d[0] != 0 && Pwd != null && (d.Length < 5 || Encoding.ASCII.GetString(d, 1, 4) != Pwd)) ack = 2; break;
                     case 0x01: break;
                     case 0x02: r.Add(Encoding.ASCII.GetBytes(Name)); return r;
-                    case 0x03:
-                        string nm = Encoding.ASCII.GetString(d).TrimEnd('\0', ' ');
-                        if (nm.Length == 0) ack = 0; else Name = nm;
-                        break;
+                    case 0x03: if (d.Length == 0) ack = 0; else Name = Encoding.ASCII.GetString(d).TrimEnd('\0'); break;
                     case 0x04: {
                         var p = new List<byte>(); Put16(p, iv); Put32(p, 32000); Put16(p, days); Put16(p, hi); Put16(p, lo); p.Add(hh); p.Add(lh); Put16(p, delay);
                         r.Add(p.ToArray()); return r; }
@@ -185,11 +175,12 @@ namespace Windows.Devices.Bluetooth {
                         else { stop = t; flags = (byte)((flags & 0xF8) | (model == 0x22 || model == 0x23 || model == 0x92 ? 3 : 4)); }
                         break; }
                     case 0x08: ts.Clear(); hs.Clear(); Pwd = null; flags = 0; start = stop = 0; Defaults(); break;
-                    case 0x09: {
-                        bool dig = d.Length >= 4, off = d.Length >= 4;
-                        for (int i = 0; i < 4 && i < d.Length; i++) { dig &= d[i] >= '0' && d[i] <= '9'; off &= d[i] == 0xFF; }
-                        if (off) Pwd = null; else if (dig) Pwd = Encoding.ASCII.GetString(d, 0, 4); else ack = 0;
-                        break; }
+                    case 0x09: // four ASCII digits set the password, four 0xFF remove it
+                        if (d.Length != 4) ack = 0;
+                        else if (Array.TrueForAll(d, x => x == 0xFF)) Pwd = null;
+                        else if (Array.TrueForAll(d, x => x >= '0' && x <= '9')) Pwd = Encoding.ASCII.GetString(d);
+                        else ack = 0;
+                        break;
                     case 0x06: {
                         uint n = d.Length >= 4 ? U32(d, 0) : 0;
                         if (n < ts.Count) {
@@ -212,7 +203,7 @@ namespace Windows.Devices.Bluetooth {
 
 namespace Windows.Devices.Bluetooth.GenericAttributeProfile {
     public enum GattCommunicationStatus { Success, Unreachable, ProtocolError, AccessDenied }
-    [Flags] public enum GattCharacteristicProperties { None = 0, Broadcast = 1, Read = 2, WriteWithoutResponse = 4, Write = 8, Notify = 16, Indicate = 32 }
+    [Flags] public enum GattCharacteristicProperties { None = 0, Read = 2, WriteWithoutResponse = 4, Write = 8, Notify = 16, Indicate = 32 }
     public enum GattClientCharacteristicConfigurationDescriptorValue { None, Notify, Indicate }
     public enum GattWriteOption { WriteWithResponse, WriteWithoutResponse }
 
@@ -224,41 +215,40 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile {
 
     public sealed class GattDeviceServicesResult {
         internal GattDeviceServicesResult(GattCommunicationStatus s, IReadOnlyList<GattDeviceService> l) { Status = s; Services = l; }
-        public GattCommunicationStatus Status { get; private set; }
-        public IReadOnlyList<GattDeviceService> Services { get; private set; }
+        public GattCommunicationStatus Status { get; }
+        public IReadOnlyList<GattDeviceService> Services { get; }
     }
 
     public sealed class GattCharacteristicsResult {
         internal GattCharacteristicsResult(GattCommunicationStatus s, IReadOnlyList<GattCharacteristic> l) { Status = s; Characteristics = l; }
-        public GattCommunicationStatus Status { get; private set; }
-        public IReadOnlyList<GattCharacteristic> Characteristics { get; private set; }
+        public GattCommunicationStatus Status { get; }
+        public IReadOnlyList<GattCharacteristic> Characteristics { get; }
     }
 
     public sealed class GattDeviceService : IDisposable {
-        readonly BluetoothLEDevice dev; readonly GattCharacteristic[] chars;
+        readonly GattCharacteristic[] chars;
         internal GattDeviceService(BluetoothLEDevice d) {
-            dev = d;
             var nt = new GattCharacteristic(d, Uuid16(0x1002), GattCharacteristicProperties.Notify, null);
             chars = new[] { new GattCharacteristic(d, Uuid16(0x1001), GattCharacteristicProperties.Write | GattCharacteristicProperties.WriteWithoutResponse, nt), nt };
         }
         static Guid Uuid16(int u) { return new Guid(u.ToString("x8") + "-0000-1000-8000-00805f9b34fb"); }
         public Guid Uuid { get { return Uuid16(0x1000); } }
         public Task<GattCharacteristicsResult> GetCharacteristicsAsync(BluetoothCacheMode cacheMode) {
-            return Task.FromResult(new GattCharacteristicsResult(dev.Closed ? GattCommunicationStatus.Unreachable : GattCommunicationStatus.Success, chars));
+            return Task.FromResult(new GattCharacteristicsResult(GattCommunicationStatus.Success, chars));
         }
         public void Dispose() { }
     }
 
     public sealed class GattValueChangedEventArgs {
         internal GattValueChangedEventArgs(IBuffer v) { CharacteristicValue = v; }
-        public IBuffer CharacteristicValue { get; private set; }
+        public IBuffer CharacteristicValue { get; }
     }
 
     public sealed class GattCharacteristic {
         readonly BluetoothLEDevice dev; readonly GattCharacteristic replyTo;
         internal GattCharacteristic(BluetoothLEDevice d, Guid u, GattCharacteristicProperties p, GattCharacteristic nt) { dev = d; Uuid = u; CharacteristicProperties = p; replyTo = nt; }
-        public Guid Uuid { get; private set; }
-        public GattCharacteristicProperties CharacteristicProperties { get; private set; }
+        public Guid Uuid { get; }
+        public GattCharacteristicProperties CharacteristicProperties { get; }
         public event TypedEventHandler<GattCharacteristic, GattValueChangedEventArgs> ValueChanged;
 
         static Task<GattCommunicationStatus> Done(GattCommunicationStatus s) { return Task.FromResult(s); }
@@ -270,7 +260,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile {
 
         public Task<GattCommunicationStatus> WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue value) {
             if (dev.Closed) return Done(GattCommunicationStatus.Unreachable);
-            if ((CharacteristicProperties & (GattCharacteristicProperties.Notify | GattCharacteristicProperties.Indicate)) == 0) return Done(GattCommunicationStatus.ProtocolError);
             lock (dev) {
                 if (dev.Live != null) dev.Live.Dispose();
                 // live reading every 5 s while subscribed
@@ -307,19 +296,19 @@ namespace Windows.Devices.Bluetooth.Advertisement {
 
     public sealed class BluetoothLEAdvertisement {
         public string LocalName { get; set; }
-        public IList<BluetoothLEAdvertisementDataSection> DataSections { get; private set; } = new List<BluetoothLEAdvertisementDataSection>();
+        public IList<BluetoothLEAdvertisementDataSection> DataSections { get; } = new List<BluetoothLEAdvertisementDataSection>();
     }
 
     public sealed class BluetoothLEAdvertisementReceivedEventArgs {
         internal BluetoothLEAdvertisementReceivedEventArgs(ulong a, short rssi, BluetoothLEAdvertisement adv) { BluetoothAddress = a; RawSignalStrengthInDBm = rssi; Advertisement = adv; }
-        public ulong BluetoothAddress { get; private set; }
-        public short RawSignalStrengthInDBm { get; private set; }
-        public BluetoothLEAdvertisement Advertisement { get; private set; }
+        public ulong BluetoothAddress { get; }
+        public short RawSignalStrengthInDBm { get; }
+        public BluetoothLEAdvertisement Advertisement { get; }
     }
 
     public sealed class BluetoothLEAdvertisementWatcherStoppedEventArgs {
         internal BluetoothLEAdvertisementWatcherStoppedEventArgs(BluetoothError e) { Error = e; }
-        public BluetoothError Error { get; private set; }
+        public BluetoothError Error { get; }
     }
 
     public sealed class BluetoothLEAdvertisementWatcher {
@@ -351,7 +340,6 @@ namespace Windows.Devices.Bluetooth.Advertisement {
             for (int i = 0; i < l.Count; i++) {
                 lock (this) if (timer != me) return;
                 var a = new BluetoothLEAdvertisement { LocalName = l[i].Name };
-                a.DataSections.Add(new BluetoothLEAdvertisementDataSection(0x01, new Buf(new byte[] { 0x06 })));
                 a.DataSections.Add(new BluetoothLEAdvertisementDataSection(0xFF, new Buf(l[i].Adv())));
                 var h = Received; if (h != null) h(this, new BluetoothLEAdvertisementReceivedEventArgs(l[i].Addr, (short)(-50 - i * 7 + rnd.Next(-2, 3)), a));
             }

@@ -3,7 +3,7 @@
 # and ends with the line "N passed, N failed".
 set -uo pipefail
 cd "$(dirname "$0")/.."
-dotnet build tests/MiviVo.Tests/MiviVo.Tests.csproj -nologo -v q || exit 1
+dotnet build tests/MiviVo.Tests/MiviVo.Tests.csproj -nologo -v q -clp:ErrorsOnly || exit 1
 pkgs=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 home=$(mktemp -d) res=$(mktemp -d)
 HOME=$home xvfb-run -a mono "$pkgs/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \

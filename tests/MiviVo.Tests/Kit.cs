@@ -20,21 +20,39 @@ namespace MiviVo.Tests
         public static readonly string Docs = Path.Combine(Home, "RendaLix Logger");
         public static readonly string Conf = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GalroDex");
 
-        /// <summary>Runs body on a new STA thread with a WinForms synchronization context, after
-        /// wiping the program's folders and language, and rethrows what it threw.</summary>
+        // Mono's WinForms posts every synchronization context's work to the thread that made the
+        // first one, so all UI tests share one STA thread.
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> work = new System.Collections.Concurrent.BlockingCollection<Action>();
+        static Kit()
+        {
+            var t = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                foreach (var a in work.GetConsumingEnumerable()) a();
+            }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+        }
+
+        /// <summary>Runs body on the UI thread after wiping the program's folders and language,
+        /// and rethrows what it threw.</summary>
         public static void OnUi(Action body)
         {
             foreach (var d in new[] { Docs, Conf }) if (Directory.Exists(d)) Directory.Delete(d, true);
             L.Cur = Lang.En;
             Exception err = null;
-            var t = new Thread(() =>
+            var done = new ManualResetEventSlim();
+            work.Add(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 try { body(); } catch (Exception e) { err = e; }
-                finally { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose(); }
+                finally
+                {
+                    if (timer != null) timer.Dispose();
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+                    done.Set();
+                }
             });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start(); t.Join();
+            done.Wait();
             if (err != null) ExceptionDispatchInfo.Capture(err).Throw();
         }
 
@@ -66,6 +84,8 @@ namespace MiviVo.Tests
             if (r is Task task) { Until(() => task.IsCompleted, 60000); task.GetAwaiter().GetResult(); }
             return r;
         }
+
+        public static T Done<T>(Task<T> t) { Until(() => t.IsCompleted, 60000); return t.Result; }
 
         public static IEnumerable<Control> Tree(Control c) => new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(Tree));
         public static Button Btn(Control root, string text) => Tree(root).OfType<Button>().First(b => b.Text.Replace("&&", "&").Contains(text));
