@@ -232,7 +232,8 @@ partial class MainForm : Form
         tDev.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 1, BackColor = Theme.Line });
         tDev.Controls.Add(devStrip);
         // نسبت 58/42 هنگام ساختِ handle اعمال می‌شود
-        split.HandleCreated += (s, e) => { try { split.SplitterDistance = Math.Max(120, split.Height * 58 / 100); } catch { } };
+        // Posted, so it runs once the page holding the split is laid out (Mono makes the handle first).
+        split.HandleCreated += (s, e) => split.BeginInvoke(new Action(() => { try { split.SplitterDistance = Math.Max(120, split.Height * 58 / 100); } catch { } }));
     }
 
     /// <summary>
