@@ -164,14 +164,19 @@ namespace MiviVo
         {
             // Searches every comma segment of every line, case-insensitively, and the first match
             // wins. The value is the rest of that same segment after the key, with leading colons
-            // and spaces removed, so "Log Interval: 60s" gives "60s". Null means the key was not
-            // found anywhere.
+            // and spaces removed, so "Log Interval: 60s" gives "60s"; when that is empty, it is the
+            // next segment, as in the template's "S/N,xxxx". Null means the key was not found.
             foreach (var l in lines)
-                foreach (var seg in l.Split(','))
+            {
+                var segs = l.Split(',');
+                for (int j = 0; j < segs.Length; j++)
                 {
-                    int i = seg.IndexOf(key, StringComparison.OrdinalIgnoreCase);
-                    if (i >= 0) { var v = seg.Substring(i + key.Length).TrimStart(':', ' '); return v.Trim(); }
+                    int i = segs[j].IndexOf(key, StringComparison.OrdinalIgnoreCase);
+                    if (i < 0) continue;
+                    var v = segs[j].Substring(i + key.Length).TrimStart(':', ' ').Trim();
+                    return v.Length == 0 && j + 1 < segs.Length ? segs[j + 1].Trim() : v;
                 }
+            }
             return null;
         }
         /// <summary>
