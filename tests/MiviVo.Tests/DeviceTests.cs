@@ -183,14 +183,17 @@ namespace MiviVo.Tests
             bool closed = false, forced = false;
             f.FormClosed += (s, e) => closed = true;
             var t = new Timer { Interval = 500 };
+            var fallback = new Timer { Interval = 5000 };
+            fallback.Tick += (s, e) => { fallback.Stop(); forced = true; Application.ExitThread(); };
             t.Tick += (s, e) =>
             {
                 t.Stop();
                 F<NotifyIcon>(f, "tray").ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == "Exit").PerformClick();
-                new Timer { Interval = 5000, Enabled = true }.Tick += (s2, e2) => { forced = true; Application.ExitThread(); };
+                fallback.Start();
             };
             t.Start();
             Application.Run(f);
+            fallback.Dispose();
             Assert.True(closed && !forced);
         });
     }

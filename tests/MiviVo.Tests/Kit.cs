@@ -88,7 +88,8 @@ namespace MiviVo.Tests
         public static T Done<T>(Task<T> t) { Until(() => t.IsCompleted, 60000); return t.Result; }
 
         public static IEnumerable<Control> Tree(Control c) => new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(Tree));
-        public static Button Btn(Control root, string text) => Tree(root).OfType<Button>().First(b => b.Text.Replace("&&", "&").Contains(text));
+        public static Button Btn(Control root, string text) => Tree(root).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&&", "&").Contains(text))
+            ?? throw new InvalidOperationException("no button " + text + " in: " + string.Join("|", Tree(root).OfType<Button>().Select(b => b.Text)));
         /// <summary>Clicks a button and pumps until the form is no longer busy.</summary>
         public static void Click(Form f, string text)
         {

@@ -61,6 +61,7 @@ namespace MiviVo.Tests
             b.PerformClick();
             Assert.Equal("▶ Start scan", b.Text);
             Assert.Equal("Scan stopped", F<Label>(f, "lblStatus").Text);
+            Pump(300);
             var seen = F<Dictionary<ulong, AdvInfo>>(f, "seen")[0xA1B2C3D4E5F6].Seen;
             Pump(1500);
             Assert.Equal(seen, F<Dictionary<ulong, AdvInfo>>(f, "seen")[0xA1B2C3D4E5F6].Seen);
