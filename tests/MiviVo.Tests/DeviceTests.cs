@@ -20,7 +20,7 @@ namespace MiviVo.Tests
             Connect(f, mac, answers);
             return f;
         }
-        static void Connect(MainForm f, string mac, params object[] answers)
+        internal static void Connect(MainForm f, string mac, params object[] answers)
         {
             F<NavTabs>(f, "tabs").SelectedIndex = 0;
             Row(f, mac).Selected = true;
@@ -30,7 +30,7 @@ namespace MiviVo.Tests
             Assert.NotNull(F<Link>(f, "link"));
         }
         static Session Data(MainForm f) => F<Session>(f, "data");
-        static string Log(MainForm f) => F<System.Text.StringBuilder>(f, "logSb").ToString();
+        internal static string Log(MainForm f) => F<System.Text.StringBuilder>(f, "logSb").ToString();
         static string DevFile(string mac) => Path.Combine(Docs, "devices", mac.Replace(":", "") + ".csv");
 
         [Fact]

@@ -9,6 +9,7 @@ using Windows.Storage.Streams;
 using Xunit;
 using static MiviVo.Tests.Kit;
 using static MiviVo.Tests.ScanTests;
+using static MiviVo.Tests.DeviceTests;
 
 namespace MiviVo.Tests
 {
@@ -186,7 +187,6 @@ namespace MiviVo.Tests
         }
 
         const string Mac = "A1:B2:C3:D4:E5:F6";
-        static string Log(MainForm f) => F<System.Text.StringBuilder>(f, "logSb").ToString();
         static void Stored(uint start, params double[] temps)
         {
             var s = new Session { Mac = Mac, Start = start, Interval = 5 };
@@ -197,10 +197,7 @@ namespace MiviVo.Tests
         {
             var f = Listed(Fridge);
             Set(f, "lastAutoDl", DateTime.Now);
-            Row(f, Mac).Selected = true;
-            Answer();
-            Click(f, "Connect to selected");
-            Assert.Equal(Mac, F<AdvInfo>(f, "cur").Mac);
+            DeviceTests.Connect(f, Mac);
             return f;
         }
         static string[] Archives() => Directory.GetFiles(Store.DevDir, "A1B2C3D4E5F6_*.csv");
