@@ -133,17 +133,18 @@ namespace MiviVo {
 
         /// <summary>
         /// Starts an active scan whose advertisements go to OnAdvertisement and whose stop goes to
-        /// OnWatcherStopped; a call while scanning changes nothing.
+        /// OnWatcherStopped; a call while scanning starts nothing but still refreshes the scan
+        /// button and the status.
         /// </summary>
         private void StartScan() {
-            if (scanning)
-                return;
-            wantScan = true;
-            watcher = new BluetoothLEAdvertisementWatcher { ScanningMode = BluetoothLEScanningMode.Active };
-            watcher.Received += OnAdvertisement;
-            watcher.Stopped += OnWatcherStopped;
-            watcher.Start();
-            scanning = true;
+            if (!scanning) {
+                wantScan = true;
+                watcher = new BluetoothLEAdvertisementWatcher { ScanningMode = BluetoothLEScanningMode.Active };
+                watcher.Received += OnAdvertisement;
+                watcher.Stopped += OnWatcherStopped;
+                watcher.Start();
+                scanning = true;
+            }
             UpdateScanButton();
             SetStatus(null);
         }

@@ -99,10 +99,10 @@ namespace MiviVo
             byte[] payload = res.Length == 0 ? new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }
                 : System.Text.Encoding.ASCII.GetBytes(res);
             byte[] ack = await link.Cmd(0x09, payload, 5000);
-            // pwd is updated only on a good acknowledgement, so a rejected change leaves the
-            // password the app holds unchanged.
+            // pwd and the link's password are updated only on a good acknowledgement, so a
+            // rejected change leaves the password the app holds unchanged.
             if (AckOk(ack, L.T("رمز", "Password")))
-            { pwd = res.Length == 0 ? null : res;
+            { pwd = link.Pwd = res.Length == 0 ? null : res;
                 SetStatus(res.Length == 0 ? L.T("رمز حذف شد", "Password removed") : L.T("رمز تنظیم شد — آن را یادداشت کنید", "Password set — write it down")); }
         }
     }

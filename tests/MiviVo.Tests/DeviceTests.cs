@@ -107,14 +107,26 @@ namespace MiviVo.Tests
             Answer("4321");
             Click(f, "Password");
             Assert.Equal("4321", F<string>(f, "pwd"));
+            KeepAliveAccepted(f, "34 33 32 31");
             Answer("");
             Click(f, "Password");
             Assert.Null(F<string>(f, "pwd"));
+            KeepAliveAccepted(f, "FF FF FF FF");
             Answer("Cellar");
             Click(f, "✎ Rename");
             Assert.Equal("Cellar", F<string>(f, "curName"));
             Assert.Equal("Cellar", System.Text.Encoding.ASCII.GetString(Done(F<Link>(f, "link").Cmd(2, new byte[] { 1 }))));
         });
+
+        // the next tick's keep-alive carries this password and the logger acknowledges it
+        static void KeepAliveAccepted(MainForm f, string pwdHex)
+        {
+            Set(f, "tick", 4);
+            Call(f, "OnTick", null, EventArgs.Empty);
+            string sent = "⇒ 55 E1 07 05 01 " + pwdHex, log = null;
+            Until(() => !F<bool>(f, "busy") && (log = Log(f)).Contains(sent) && log.IndexOf("⇐ 55 E1 87", log.LastIndexOf(sent)) > 0);
+            Assert.Equal("⇐ 55 E1 87 01 01", log.Substring(log.IndexOf("⇐ 55 E1 87", log.LastIndexOf(sent)), 16));
+        }
 
         [Fact]
         public void ResetErasesAndArchives() => OnUi(() =>
@@ -139,6 +151,10 @@ namespace MiviVo.Tests
             Assert.Equal("A1:B2:C3:D4:E5:F6", F<AdvInfo>(f, "cur").Mac);
             Assert.Single(F<Dictionary<ulong, Link>>(f, "links"));
             Assert.DoesNotContain("b1b2c3d4e5f6", File.ReadAllLines(Path.Combine(Conf, "autoconnect.txt")));
+            Click(f, "Disconnect");
+            Until(() => F<AdvInfo>(f, "cur") == null);
+            Assert.Empty(F<Dictionary<ulong, Link>>(f, "links"));
+            Assert.Equal("Scanning Bluetooth…", F<Label>(f, "lblStatus").Text);
         });
 
         [Fact]
