@@ -6,7 +6,10 @@
  *   A1B2C3D4E5F6 93 Fridge-1 - 01 1765000000 5 4.5 55 90 4.1/55,4.3/56,4.6/57
  * Without the file there is no radio. Loggers advertise once a second to a running watcher and
  * answer written frames with notifications from their own state, which lasts for the process
- * (another BLE_SIM path loads afresh). Events fire on pool threads.
+ * (another BLE_SIM path loads afresh). A recording logger adds its current reading each interval.
+ * The file is read again when it changes: a logger whose line is gone is out of range (its open
+ * devices drop), one whose line comes back returns with its state, a new line adds a logger.
+ * Events fire on pool threads.
  */
 using System;
 using System.Collections.Generic;
@@ -63,35 +66,62 @@ namespace Windows.Devices.Bluetooth {
         BluetoothLEDevice(SimLogger s) { Sim = s; BluetoothDeviceId = new BluetoothDeviceId(); svc = new GattDeviceService(this); }
 
         public static Task<BluetoothLEDevice> FromBluetoothAddressAsync(ulong bluetoothAddress) {
-            return Task.Run(() => { var s = SimLogger.Find(bluetoothAddress); return s == null ? null : new BluetoothLEDevice(s); });
+            return Task.Run(() => {
+                var s = SimLogger.Find(bluetoothAddress); if (s == null) return null;
+                var d = new BluetoothLEDevice(s); lock (s) s.Devs.Add(d); return d;
+            });
         }
         public BluetoothDeviceId BluetoothDeviceId { get; }
         public BluetoothConnectionStatus ConnectionStatus { get { return Closed ? BluetoothConnectionStatus.Disconnected : BluetoothConnectionStatus.Connected; } }
-#pragma warning disable 67 // no drop is simulated
         public event TypedEventHandler<BluetoothLEDevice, object> ConnectionStatusChanged;
-#pragma warning restore 67
+        // the logger went out of range: closed for good, and the change is raised
+        internal void Drop() {
+            Dispose();
+            var h = ConnectionStatusChanged; if (h != null) Task.Run(() => h(this, null));
+        }
         public Task<GattDeviceServicesResult> GetGattServicesAsync(BluetoothCacheMode cacheMode) {
             return Task.FromResult(new GattDeviceServicesResult(GattCommunicationStatus.Success, new[] { svc }));
         }
-        public void Dispose() { Closed = true; lock (this) { if (Live != null) Live.Dispose(); Live = null; } }
+        public void Dispose() { Closed = true; lock (this) { if (Live != null) Live.Dispose(); Live = null; } lock (Sim) Sim.Devs.Remove(this); }
     }
 
     // One simulated logger, and the registry of them.
     sealed class SimLogger {
         static readonly object reg = new object();
-        static string path; static List<SimLogger> all;
+        static string path, stamp; static List<SimLogger> all; static Timer poll;
         internal ulong Addr; internal string Name, Pwd;
+        internal bool Gone; internal readonly List<BluetoothLEDevice> Devs = new List<BluetoothLEDevice>();
+        DateTime since = DateTime.UtcNow; // when the recording's last interval ended
         byte model, flags, hh, lh, unit; uint start, stop; int fileIv, iv, days, delay, hum, batt; short hi, lo; double temp;
         readonly List<double> ts = new List<double>(); readonly List<int> hs = new List<int>();
 
         internal static List<SimLogger> All() {
             string p = Environment.GetEnvironmentVariable("BLE_SIM");
             lock (reg) {
-                if (p != path || all == null) { path = p; all = null; if (!string.IsNullOrEmpty(p) && File.Exists(p)) all = Load(p); }
+                if (p != path || all == null) { path = p; all = null; if (!string.IsNullOrEmpty(p) && File.Exists(p)) { stamp = Stamp(p); all = Load(p); } }
+                else if (File.Exists(p) && Stamp(p) != stamp) {
+                    stamp = Stamp(p);
+                    try { all = Merge(all, Load(p)); } catch (FormatException) { } // half-written: read on the next change
+                }
+                // the file is watched even while no watcher runs
+                if (all != null && poll == null) poll = new Timer(_ => All(), null, 1000, 1000);
                 return all;
             }
         }
-        internal static SimLogger Find(ulong a) { var l = All(); return l == null ? null : l.Find(s => s.Addr == a); }
+        internal static SimLogger Find(ulong a) { var l = All(); return l == null ? null : l.Find(s => s.Addr == a && !s.Gone); }
+        static string Stamp(string p) { var i = new FileInfo(p); return i.LastWriteTimeUtc.Ticks + "/" + i.Length; }
+
+        // loggers already loaded keep their state; those not in the file go out of range
+        static List<SimLogger> Merge(List<SimLogger> old, List<SimLogger> read) {
+            var l = new List<SimLogger>(old); // a new list, so a watcher going through the old one is not disturbed
+            foreach (var s in read) if (!l.Exists(o => o.Addr == s.Addr)) l.Add(s);
+            foreach (var s in l) {
+                List<BluetoothLEDevice> lost;
+                lock (s) { s.Gone = !read.Exists(o => o.Addr == s.Addr); lost = s.Gone ? new List<BluetoothLEDevice>(s.Devs) : null; }
+                if (lost != null) foreach (var d in lost) d.Drop();
+            }
+            return l;
+        }
 
         static List<SimLogger> Load(string p) {
             var l = new List<SimLogger>(); var ic = CultureInfo.InvariantCulture; var hx = NumberStyles.HexNumber;
@@ -120,6 +150,12 @@ namespace Windows.Devices.Bluetooth {
         static uint U32(byte[] b, int o) { return ((uint)b[o] << 24) | ((uint)b[o + 1] << 16) | ((uint)b[o + 2] << 8) | b[o + 3]; }
         static int F10(double c) { return (int)Math.Round((c * 9 / 5 + 32) * 10); }
 
+        // while recording, the current reading is added for each interval that has passed
+        void Record() {
+            if ((flags & 7) != 1 || iv <= 0) return;
+            for (var now = DateTime.UtcNow; since.AddMinutes(iv) <= now; since = since.AddMinutes(iv)) { ts.Add(temp); hs.Add(hum); }
+        }
+
         // records beyond the configured limits
         int Alarms() {
             int n = 0;
@@ -138,6 +174,7 @@ namespace Windows.Devices.Bluetooth {
 
         internal byte[] Adv() {
             lock (this) {
+                Record();
                 var b = new List<byte> { 0x55, 0xE1, model, (byte)(Addr >> 24), (byte)(Addr >> 16), (byte)(Addr >> 8), (byte)Addr };
                 b.AddRange(LiveBody()); b.Add(Flags); Put16(b, Alarms()); Put32(b, start); b.Add(0x12); b.Add(0);
                 return b.ToArray();
@@ -150,6 +187,7 @@ namespace Windows.Devices.Bluetooth {
         internal List<byte[]> Handle(byte fid, byte[] d) {
             var r = new List<byte[]>(); int ack = 1;
             lock (this) {
+                Record();
                 int st = flags & 7;
                 switch (fid) {
                     case 0x07: if (d.Length > 0 && d[0] != 0 && Pwd != null && (d.Length < 5 || Encoding.ASCII.GetString(d, 1, 4) != Pwd)) ack = 2; break;
@@ -170,7 +208,7 @@ namespace Windows.Devices.Bluetooth {
                         if (d.Length == 0) ack = 0;
                         else if (d[0] == 1) {
                             if (on) ack = 4;
-                            else { ts.Clear(); hs.Clear(); start = t; stop = 0; flags = (byte)(delay > 0 ? 2 : 1); }
+                            else { ts.Clear(); hs.Clear(); start = t; stop = 0; flags = (byte)(delay > 0 ? 2 : 1); since = DateTime.UtcNow; }
                         } else if (!on) ack = 4;
                         else { stop = t; flags = (byte)((flags & 0xF8) | (model == 0x22 || model == 0x23 || model == 0x92 ? 3 : 4)); }
                         break; }
@@ -339,6 +377,7 @@ namespace Windows.Devices.Bluetooth.Advertisement {
             if (l == null) { if (Halt()) RaiseStopped(BluetoothError.RadioNotAvailable); return; }
             for (int i = 0; i < l.Count; i++) {
                 lock (this) if (timer != me) return;
+                if (l[i].Gone) continue;
                 var a = new BluetoothLEAdvertisement { LocalName = l[i].Name };
                 a.DataSections.Add(new BluetoothLEAdvertisementDataSection(0xFF, new Buf(l[i].Adv())));
                 var h = Received; if (h != null) h(this, new BluetoothLEAdvertisementReceivedEventArgs(l[i].Addr, (short)(-50 - i * 7 + rnd.Next(-2, 3)), a));

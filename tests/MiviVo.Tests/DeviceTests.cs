@@ -158,6 +158,18 @@ namespace MiviVo.Tests
         });
 
         [Fact]
+        public void LoggerOutOfRangeDropsItsLink() => OnUi(() =>
+        {
+            var f = Connected("A1:B2:C3:D4:E5:F6");
+            string sim = Environment.GetEnvironmentVariable("BLE_SIM");
+            File.WriteAllLines(sim, File.ReadAllLines(sim).Select(l => l.StartsWith("A1B2C3D4E5F6 ") ? "# " + l : l));
+            Until(() => !F<Dictionary<ulong, Link>>(f, "links").ContainsKey(0xA1B2C3D4E5F6));
+            Assert.Equal("Bluetooth connection to the device was lost", F<Label>(f, "lblStatus").Text);
+            Assert.Contains("Bluetooth connection to the device was lost", Log(f));
+            Assert.DoesNotContain("Connected", Row(f, "A1:B2:C3:D4:E5:F6").SubItems[6].Text);
+        });
+
+        [Fact]
         public void SidePanelDoubleClickConnectsAndDownloads() => OnUi(() =>
         {
             var f = Listed(Fridge);
