@@ -58,6 +58,24 @@ namespace MiviVo.Tests
         });
 
         [Fact]
+        public void DragAcrossTheChartZoomsAndResetZoomRestores() => OnUi(() =>
+        {
+            var f = Connected("A1:B2:C3:D4:E5:F6");
+            var chart = F<System.Windows.Forms.DataVisualization.Charting.Chart>(f, "chart");
+            var view = chart.ChartAreas[0].AxisX.ScaleView;
+            chart.Refresh();
+            double lo = view.ViewMinimum, hi = view.ViewMaximum;
+            int y = chart.Height / 2;
+            Call(chart, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, chart.Width / 3, y, 0));
+            Call(chart, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, chart.Width * 2 / 3, y, 0));
+            Call(chart, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, chart.Width * 2 / 3, y, 0));
+            Assert.True(view.IsZoomed && view.ViewMinimum > lo && view.ViewMaximum < hi);
+            Click(f, "Reset zoom");
+            Assert.False(view.IsZoomed);
+            Assert.Equal((lo, hi), (view.ViewMinimum, view.ViewMaximum));
+        });
+
+        [Fact]
         public void StopRecordingThenStartArchivesTheSession() => OnUi(() =>
         {
             var f = Connected("A1:B2:C3:D4:E5:F6");
