@@ -180,6 +180,7 @@ namespace MiviVo.Tests
         {
             var f = Connected("A1:B2:C3:D4:E5:F6");
             string sim = Environment.GetEnvironmentVariable("BLE_SIM");
+            F<Dictionary<ulong, DateTime>>(f, "lastAutoTry")[0xA1B2C3D4E5F6] = DateTime.Now; // no reconnect try during the checks
             File.WriteAllLines(sim, File.ReadAllLines(sim).Select(l => l.StartsWith("A1B2C3D4E5F6 ") ? "# " + l : l));
             Until(() => !F<Dictionary<ulong, Link>>(f, "links").ContainsKey(0xA1B2C3D4E5F6));
             Assert.Equal("Bluetooth connection to the device was lost", F<Label>(f, "lblStatus").Text);
