@@ -4,7 +4,7 @@
  * to Realtime and queuing the rest in a shared inbox. Cmd, KeepAlive and History each hold the
  * one-slot gate while they clear the inbox, write a frame and read replies from it, so only one
  * exchange reads the queue at a time. Close tears everything down and sets a flag so the
- * disconnect it causes does not raise Lost.
+ * disconnect it causes does not raise Lost; Open clears it again.
  */
 using System;
 using System.Collections.Generic;
@@ -38,7 +38,7 @@ namespace MiviVo {
         public bool Connected { get { return dev != null && dev.ConnectionStatus == BluetoothConnectionStatus.Connected; } }
 
         public async Task Open(ulong addr) {
-            Addr = addr;
+            Addr = addr; closing = false;
             dev = await BluetoothLEDevice.FromBluetoothAddressAsync(addr);
             if (dev == null) throw new Exception(L.T("دستگاه در دسترس نیست", "Device not reachable"));
             dev.ConnectionStatusChanged += OnConn;

@@ -64,11 +64,12 @@ namespace MiviVo
                     try
                     {
                         // The exit signal queues ExitApp and ends the loop. If BeginInvoke throws,
-                        // the loop also ends and later signals are not handled.
+                        // as before the form's handle exists, that signal is dropped and the loop
+                        // goes on waiting for later ones.
                         if (i == 0) form.BeginInvoke((Action)form.ShowMain);
                         else { form.BeginInvoke((Action)form.ExitApp); break; }
                     }
-                    catch (Exception) { break; }
+                    catch (Exception) { }
                 }
             }) { IsBackground = true };
             listener.Start();
@@ -116,6 +117,7 @@ namespace MiviVo
                 // is absent.
                 var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png");
                 if (s == null) return "";
+                using (s)
                 using (var ms = new System.IO.MemoryStream())
                 {
                     s.CopyTo(ms);

@@ -237,14 +237,14 @@ namespace MiviVo
             }
             StopScan();
             // This close is cancelled and links is emptied first, then each link is awaited in
-            // turn; the second Close runs this handler again with no links, so the form then
-            // really closes.
+            // turn; the second Close runs this handler again with no links and exiting set, so the
+            // form then really closes.
             if (links.Count > 0)
             {
                 List<Link> all = links.Values.ToList(); links.Clear(); link = null;
                 e.Cancel = true;
                 foreach (Link l in all) await l.Close();
-                Close();
+                exiting = true; Close();
             }
         }
     }

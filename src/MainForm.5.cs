@@ -138,7 +138,7 @@ namespace MiviVo
             var t = await link.Cmd(1, TimePayload(), 5000);
             // A failed clock sync before starting is only logged; the start command is sent
             // anyway.
-            if (t == null || t[0] != 1) AddLog("sync before start: " + (t == null ? "timeout" : Proto.AckText(t[0])));
+            if (t == null || t.Length == 0 || t[0] != 1) AddLog("sync before start: " + (t == null ? "timeout" : Proto.AckText(t.Length > 0 ? t[0] : (byte)0)));
             // The payload is a leading 1 followed by the current Unix time from Put32. StopRec
             // sends the same shape with a leading 0.
             var p = new List<byte> { 1 }; Proto.Put32(p, Proto.NowUnix());

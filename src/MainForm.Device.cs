@@ -203,6 +203,7 @@ namespace MiviVo
             // there are no records.
             ca.AxisY.StripLines.Clear(); ca.AxisY2.StripLines.Clear();
             ca.AxisY.Title = L.T("دما", "Temp") + " " + data.Unit;
+            bool fahr = data.Unit.Contains("F");
 
             if (recs.Count > 0)
             {
@@ -216,10 +217,10 @@ namespace MiviVo
                 var p = Lim;
                 if (p != null)
                 {
-                    // Temperature limits are converted with Proto.F10ToC and labelled °C whatever
-                    // data.Unit is; humidity limits are drawn only when humidity points exist.
-                    if (p.HiF10.HasValue) ca.AxisY.StripLines.Add(Limit(Proto.F10ToC(p.HiF10.Value), Theme.Red, "°C"));
-                    if (p.LoF10.HasValue) ca.AxisY.StripLines.Add(Limit(Proto.F10ToC(p.LoF10.Value), Theme.Red, "°C"));
+                    // Temperature limits are drawn and labelled in data.Unit, as the readings are;
+                    // humidity limits are drawn only when humidity points exist.
+                    if (p.HiF10.HasValue) ca.AxisY.StripLines.Add(Limit(p.InUnit(p.HiF10.Value, fahr), Theme.Red, data.Unit));
+                    if (p.LoF10.HasValue) ca.AxisY.StripLines.Add(Limit(p.InUnit(p.LoF10.Value, fahr), Theme.Red, data.Unit));
                     if (withH.Count > 0 && p.HiHum.HasValue) ca.AxisY2.StripLines.Add(Limit(p.HiHum.Value, Theme.Purple, "%"));
                     if (withH.Count > 0 && p.LoHum.HasValue) ca.AxisY2.StripLines.Add(Limit(p.LoHum.Value, Theme.Purple, "%"));
                 }
@@ -246,13 +247,13 @@ namespace MiviVo
             s.Append("   |   ").Append(Proto.Fmt(recs[0].Time)).Append(" → ").Append(Proto.Fmt(recs[recs.Count - 1].Time));
             s.Append("   |   ").Append(L.T("دما ", "Temp ")).Append(Proto.N(recs.Min(r => r.Temp))).Append(" … ").Append(Proto.N(recs.Max(r => r.Temp))).Append(L.T("  میانگین ", "  avg ")).Append(Proto.N(recs.Average(r => r.Temp))).Append(data.Unit);
             if (hums.Count > 0) s.Append("   |   ").Append(L.T("رطوبت ", "Hum ")).Append(hums.Min(r => r.Hum)).Append("…").Append(hums.Max(r => r.Hum)).Append('%');
-            s.Append("   |   MKT ").Append(Proto.N(Store.Mkt(recs))).Append(data.Unit);
+            s.Append("   |   MKT ").Append(Proto.N(Store.Mkt(recs, fahr))).Append(data.Unit);
             var lim = Lim;
             if (lim != null && (lim.HiF10 != null || lim.LoF10 != null))
             {
                 // Counted only when a temperature limit exists; each record is tested with
-                // lim.Temp(...).Outside.
-                int n = recs.Count(r => lim.Temp(r.Temp).Outside);
+                // lim.Temp(...).Outside in the data's unit.
+                int n = recs.Count(r => lim.Temp(r.Temp, fahr).Outside);
                 s.Append("   |   ").Append(L.T("خارج از محدوده: ", "Out of range: ")).Append(n.ToString("N0", IC));
             }
             lblSummary.Text = s.ToString();
@@ -333,7 +334,7 @@ namespace MiviVo
         {
             var info = new List<KeyValuePair<string, string>>();
             Action<string, string> A = (k, v) => info.Add(new KeyValuePair<string, string>(k, v));
-            A(L.T("برند", "Brand"), "RendaLix"); A(L.T("مدل", "Model"), "MHT-60B"); A(L.T("دستگاه", "Device"), d.Name);
+            A(L.T("برند", "Brand"), "RendaLix"); A(L.T("مدل", "Model"), d.Model.Length > 0 ? d.Model : "MHT-60B"); A(L.T("دستگاه", "Device"), d.Name);
             // The serial is the MAC with colons removed, in lower case.
             if (d.Mac.Length > 0) A(L.T("سریال", "Serial No."), d.Mac.Replace(":", "").ToLowerInvariant());
             if (d.Start > 0) A(L.T("شروعِ ضبط", "Recording start"), Proto.Fmt(Proto.FromUnix(d.Start)));

@@ -182,19 +182,20 @@ partial class MainForm : Form
             }
         };
         // Only the temperature column is checked. Lim is read once into p, and nothing is marked
-        // when it is null.
+        // when it is null. The bold font is made once for the grid.
+        Font bold = null;
         grid.CellFormatting += (s, e) =>
         {
             var p = Lim;
             if (e.ColumnIndex != 2 || e.RowIndex >= data.Recs.Count || p == null) return;
             double v = data.Recs[e.RowIndex].Temp;
-            // Limits are stored as F10 values and turned into °C with Proto.F10ToC before
-            // comparing, and either bound may be missing. The tests are strict, so a reading
-            // exactly equal to a limit is not marked.
-            if ((p.HiF10.HasValue && v > Proto.F10ToC(p.HiF10.Value)) || (p.LoF10.HasValue && v < Proto.F10ToC(p.LoF10.Value)))
+            // Limits are stored as F10 values and turned into data.Unit before comparing, and
+            // either bound may be missing. The tests are strict, so a reading exactly equal to a
+            // limit is not marked.
+            if (p.Temp(v, data.Unit.Contains("F")).Outside)
             {
                 e.CellStyle.ForeColor = Theme.Red;
-                e.CellStyle.Font = new Font(grid.Font, FontStyle.Bold);
+                e.CellStyle.Font = bold ?? (bold = new Font(grid.Font, FontStyle.Bold));
             }
         };
 
@@ -345,9 +346,11 @@ partial class MainForm : Form
             string line = DateTime.Now.ToString("HH:mm:ss.fff", IC) + "  " + s + Environment.NewLine;
             logSb.Append(line);
             // Once the buffer passes 400,000 characters, the oldest 100,000 are dropped. For
-            // example, at 400,050 characters it keeps 300,050. Only the buffer is trimmed here.
-            if (logSb.Length > 400000) logSb.Remove(0, 100000);
-            if (txtLog != null && !txtLog.IsDisposed) txtLog.AppendText(line);
+            // example, at 400,050 characters it keeps 300,050. The text box is refilled from the
+            // trimmed buffer, so it shows the same text.
+            bool box = txtLog != null && !txtLog.IsDisposed;
+            if (logSb.Length > 400000) { logSb.Remove(0, 100000); if (box) txtLog.Text = logSb.ToString(0, logSb.Length - line.Length); }
+            if (box) txtLog.AppendText(line);
         });
     }
 

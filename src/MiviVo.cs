@@ -219,13 +219,16 @@ namespace MiviVo
         public struct TempCheck { public bool Outside; }
         /// <summary>
         /// Outside means strictly above the high or strictly below the low limit, both converted
-        /// with Proto.F10ToC; a missing limit is ignored, as in the grid and Store.Report.
+        /// with InUnit to the reading's unit; a missing limit is ignored, as in the grid and
+        /// Store.Report.
         /// </summary>
-        public TempCheck Temp(double celsius)
+        public TempCheck Temp(double v, bool fahr = false)
         {
-            return new TempCheck { Outside = (HiF10.HasValue && celsius > Proto.F10ToC(HiF10.Value))
-                || (LoF10.HasValue && celsius < Proto.F10ToC(LoF10.Value)) };
+            return new TempCheck { Outside = (HiF10.HasValue && v > InUnit(HiF10.Value, fahr))
+                || (LoF10.HasValue && v < InUnit(LoF10.Value, fahr)) };
         }
+        /// <summary>A limit in °F (tenths divided by ten) or in °C through Proto.F10ToC.</summary>
+        public double InUnit(short f10, bool fahr) { return fahr ? f10 / 10.0 : Proto.F10ToC(f10); }
     }
 
     class HistResult

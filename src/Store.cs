@@ -28,11 +28,10 @@ namespace MiviVo
                 var dir = Path.Combine(docs, "RendaLix Logger");
                 var old = Path.Combine(docs, "MM Data Logger");
                 // The folder under the older name is renamed only when the new one does not exist
-                // yet; if the move fails, the error is ignored and an empty new folder is created
-                // below instead.
+                // yet; if the move fails, the older folder is used as it is, so its sessions stay.
                 if (!Directory.Exists(dir) && Directory.Exists(old))
                 {
-                    try { Directory.Move(old, dir); } catch { }
+                    try { Directory.Move(old, dir); } catch { return old; }
                 }
                 Directory.CreateDirectory(dir);
                 return dir;
@@ -279,11 +278,13 @@ namespace MiviVo
         /// returns -C/ln(mean) minus 273.15. When every reading is 25, the mean is exp(-C/298.15),
         /// so the result is 25 again. Warmer readings weigh more than in a plain average. An empty
         /// list gives 0/0, which is NaN, so Report calls this only when there are records.
+        /// Fahrenheit readings are turned into Celsius first and the result back into Fahrenheit.
         /// </summary>
-        public static double Mkt(IList<Rec> R)
+        public static double Mkt(IList<Rec> R, bool fahr = false)
         {
-            double sum = 0; foreach (var r in R) sum += Math.Exp(-10000.000000000002 / (r.Temp + 273.15));
-            return 10000.000000000002 / -Math.Log(sum / R.Count) - 273.15;
+            double sum = 0; foreach (var r in R) sum += Math.Exp(-10000.000000000002 / ((fahr ? (r.Temp - 32) * 5 / 9 : r.Temp) + 273.15));
+            double c = 10000.000000000002 / -Math.Log(sum / R.Count) - 273.15;
+            return fahr ? c * 9 / 5 + 32 : c;
         }
         // returns null if the file is not a USB "DATA REPORT"
         public static Session ReadDataReport(string path)
@@ -417,10 +418,11 @@ namespace MiviVo
             // and Svg would fail on an empty list.
             if (R.Count > 0)
             {
-                // Limits are converted from the F10 fields to Celsius, and each one may be missing
-                // on its own.
-                double? hiC = p != null && p.HiF10 != null ? (double?)Proto.F10ToC((short)p.HiF10) : null;
-                double? loC = p != null && p.LoF10 != null ? (double?)Proto.F10ToC((short)p.LoF10) : null;
+                // Limits are converted from the F10 fields to the session's unit, and each one may
+                // be missing on its own.
+                bool fahr = s.Unit.Contains("F");
+                double? hiC = p != null && p.HiF10 != null ? (double?)p.InUnit((short)p.HiF10, fahr) : null;
+                double? loC = p != null && p.LoF10 != null ? (double?)p.InUnit((short)p.LoF10, fahr) : null;
                 // A reading is out of range only when it lies strictly beyond a limit, so a
                 // reading equal to the limit counts as in range. The table below uses the same
                 // test per row.
@@ -433,7 +435,7 @@ namespace MiviVo
                 Stat(sb, Proto.N(R.Min(r => r.Temp)) + s.Unit, L.T("کمینهٔ دما", "Min temp"));
                 Stat(sb, Proto.N(R.Max(r => r.Temp)) + s.Unit, L.T("بیشینهٔ دما", "Max temp"));
                 Stat(sb, Proto.N(R.Average(r => r.Temp)) + s.Unit, L.T("میانگینِ دما", "Avg temp"));
-                Stat(sb, Proto.N(Mkt(R)) + s.Unit, L.T("دمای جنبشیِ میانگین (MKT)", "Mean kinetic temp (MKT)"));
+                Stat(sb, Proto.N(Mkt(R, fahr)) + s.Unit, L.T("دمای جنبشیِ میانگین (MKT)", "Mean kinetic temp (MKT)"));
                 if (hums.Count > 0) { Stat(sb, hums.Min() + "–" + hums.Max() + "%", L.T("بازهٔ رطوبت", "Humidity range")); Stat(sb, Proto.N(hums.Average()) + "%", L.T("میانگینِ رطوبت", "Avg humidity")); }
                 // The out-of-range tile appears only when at least one limit is set.
                 if (hiC != null || loC != null) Stat(sb, viol.ToString("N0", IC), L.T("خارج از محدوده", "Out of range"));

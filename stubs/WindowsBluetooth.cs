@@ -289,7 +289,9 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile {
         public GattCharacteristicProperties CharacteristicProperties { get; }
         public event TypedEventHandler<GattCharacteristic, GattValueChangedEventArgs> ValueChanged;
 
-        static Task<GattCommunicationStatus> Done(GattCommunicationStatus s) { return Task.FromResult(s); }
+        // a write's result comes later from a pool thread, as the real one does; an await on it
+        // never carries on inside the caller's own event handler
+        static Task<GattCommunicationStatus> Done(GattCommunicationStatus s) { return Task.Run(() => s); }
 
         void Notify(byte fid, byte[] body) {
             if (dev.Closed) return;

@@ -181,6 +181,8 @@ namespace MiviVo.Tests
             var f = Connected("A1:B2:C3:D4:E5:F6");
             string sim = Environment.GetEnvironmentVariable("BLE_SIM");
             F<Dictionary<ulong, DateTime>>(f, "lastAutoTry")[0xA1B2C3D4E5F6] = DateTime.Now; // no reconnect try during the checks
+            var l = F<Link>(f, "link");
+            Call(l, "Close"); Call(l, "Open", 0xA1B2C3D4E5F6UL);   // a link opened again still reports its loss
             File.WriteAllLines(sim, File.ReadAllLines(sim).Select(l => l.StartsWith("A1B2C3D4E5F6 ") ? "# " + l : l));
             Until(() => !F<Dictionary<ulong, Link>>(f, "links").ContainsKey(0xA1B2C3D4E5F6));
             Assert.Equal("Bluetooth connection to the device was lost", F<Label>(f, "lblStatus").Text);
@@ -225,8 +227,7 @@ namespace MiviVo.Tests
         [Fact]
         public void TrayExitEndsTheProgram() => OnUi(() =>
         {
-            Sim(Fridge);
-            var f = new MainForm(false);
+            var f = Connected("A1:B2:C3:D4:E5:F6");   // the link is closed before the window
             bool closed = false, forced = false;
             f.FormClosed += (s, e) => closed = true;
             var t = new Timer { Interval = 500 };

@@ -68,6 +68,14 @@ namespace MiviVo.Tests
             Call(f, "LoadFile", Write("export.txt", "Time;Temp;Hum", "2024-03-25 10:00;4.5;55", "2024-03-25 10:05;5.0;"));
             Shown(f, 2, 1, 0, 0);
             Assert.Equal(new[] { 55, -1 }, Data(f).Recs.Select(r => r.Hum));
+
+            // °F readings: the 2…8 °C limits are 35.6…46.4 °F, and MKT is worked out in kelvin.
+            Call(f, "LoadFile", Write("warm.csv", "# MM Data Logger", "# unit=°F", "# limits=2;8;;", "Index,DateTime,Shamsi,Temperature,Humidity",
+                "0,2024-03-25 10:00:00,,41.0,", "1,2024-03-25 10:05:00,,50.0,", "2,2024-03-25 10:10:00,,44.6,"));
+            Assert.Equal(new[] { 46.4, 35.6 }, F<Chart>(f, "chart").ChartAreas[0].AxisY.StripLines.Select(l => l.IntervalOffset));
+            Assert.EndsWith("MKT 45.7°F   |   Out of range: 1", F<Label>(f, "lblSummary").Text);
+            var html = Store.Report(Data(f), Data(f).Limits, new List<KeyValuePair<string, string>>());
+            Assert.All(new[] { "45.7&#176;F", "<td class='over'>50.0</td>", "<td>44.6</td>" }, x => Assert.Contains(x, html));
             Assert.Empty(Seen);
         });
 
