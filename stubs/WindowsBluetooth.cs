@@ -289,9 +289,9 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile {
         public GattCharacteristicProperties CharacteristicProperties { get; }
         public event TypedEventHandler<GattCharacteristic, GattValueChangedEventArgs> ValueChanged;
 
-        // a write's result comes later from a pool thread, as the real one does; an await on it
-        // never carries on inside the caller's own event handler
-        static Task<GattCommunicationStatus> Done(GattCommunicationStatus s) { return Task.Run(() => s); }
+        // a write's result always comes later, as the real one does, so an await on it never
+        // carries on inside the caller's own event handler
+        static async Task<GattCommunicationStatus> Done(GattCommunicationStatus s) { await Task.Yield(); return s; }
 
         void Notify(byte fid, byte[] body) {
             if (dev.Closed) return;
