@@ -30,8 +30,8 @@ namespace MiviVo
             // Limits are stored as tenths of °F; they are shown in the session's unit so they
             // share the temperature axis with the readings (°C unless the session is in °F).
             bool fahr = s.Unit.Contains("F");
-            Func<short?, double?> U = f => f == null ? null : (double?)(fahr ? f.Value / 10.0 : Proto.F10ToC(f.Value));
-            double? hi = p != null ? U(p.HiF10) : null, lo = p != null ? U(p.LoF10) : null;
+            double? hi = p != null && p.HiF10 != null ? (double?)p.InUnit(p.HiF10.Value, fahr) : null;
+            double? lo = p != null && p.LoF10 != null ? (double?)p.InUnit(p.LoF10.Value, fahr) : null;
             bool hum = R.Any(r => r.Hum >= 0);
             // ExcelPackage would open and extend an existing file, so it is removed first.
             if (File.Exists(path)) File.Delete(path);
