@@ -6,20 +6,7 @@
  * removed characters. Both tables are built once, when the class is first used, and are then
  * shared by every caller. Get keeps no state of its own, so calls need no particular order.
  */
-using System;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Ports;
-using System.Linq;
-using System.Windows.Forms;
-using Windows.Devices.Enumeration;
-using Windows.Devices.Bluetooth;
-using Windows.Devices.Bluetooth.Advertisement;
-using Windows.Devices.Bluetooth.GenericAttributeProfile;
-using Windows.Storage.Streams;
 
 namespace MiviVo
 {

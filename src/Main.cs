@@ -9,13 +9,9 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO.Ports;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using System.Windows.Forms.DataVisualization.Charting;
-using Windows.Devices.Enumeration;
-using Windows.Storage;
 
 namespace MiviVo
 {

@@ -7,12 +7,9 @@
  * by calling Download(false), and StartRec archives the stored session so the next download starts
  * empty.
  */
-using MiviVo;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Ports;
-using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;

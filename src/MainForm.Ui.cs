@@ -7,15 +7,10 @@
  * the status text and the button states together, ending with UpdateButtons.
  */
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.Linq;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
-using System.ComponentModel;
-using TT = System.Windows.Forms.ToolTip;
-using System.Runtime.CompilerServices;
 
 namespace MiviVo
 {

@@ -20,15 +20,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using Windows.Foundation;
 using Windows.Storage.Streams;
-using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 
 namespace Windows.Foundation {
     public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
 }
-
-namespace Windows.Devices.Enumeration { class Placeholder { } }
-namespace Windows.Storage { class Placeholder { } }
 
 namespace Windows.Storage.Streams {
     public interface IBuffer { uint Length { get; } }
