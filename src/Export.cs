@@ -26,18 +26,18 @@ namespace MiviVo
         //=========================================================================
         public static void Xlsx(string path, Session s, DevParams p, List<KeyValuePair<string, string>> info)
         {
-            var R = s.Recs;
+            var recs = s.Recs;
             // Limits are stored as tenths of °F; they are shown in the session's unit so they
             // share the temperature axis with the readings (°C unless the session is in °F).
             bool fahr = s.Unit.Contains("F");
             double? hi = p != null && p.HiF10 != null ? (double?)p.InUnit(p.HiF10.Value, fahr) : null;
             double? lo = p != null && p.LoF10 != null ? (double?)p.InUnit(p.LoF10.Value, fahr) : null;
-            bool hum = R.Any(r => r.Hum >= 0);
+            bool hum = recs.Any(r => r.Hum >= 0);
             // ExcelPackage would open and extend an existing file, so it is removed first.
             if (File.Exists(path)) File.Delete(path);
-            using (var pk = new ExcelPackage(new FileInfo(path)))
+            using (var package = new ExcelPackage(new FileInfo(path)))
             {
-                var ws = pk.Workbook.Worksheets.Add(L.T("خلاصه", "Summary"));
+                var ws = package.Workbook.Worksheets.Add(L.T("خلاصه", "Summary"));
                 ws.View.RightToLeft = L.Rtl;
                 int row = 1;
                 foreach (var kv in info) { ws.Cells[row, 1].Value = kv.Key; ws.Cells[row++, 2].Value = kv.Value; }
@@ -45,7 +45,7 @@ namespace MiviVo
                 ws.Cells[1, 1, row, 1].Style.Font.Bold = true;
                 ws.Column(1).Width = 24; ws.Column(2).Width = 44;
 
-                var d = pk.Workbook.Worksheets.Add(L.T("نمودار", "Chart"));
+                var d = package.Workbook.Worksheets.Add(L.T("نمودار", "Chart"));
                 d.View.RightToLeft = L.Rtl;
                 // Columns: #, Time, Temp, Humidity, then one column per limit that is set; the
                 // limit columns repeat the same value on every row so they chart as flat lines.
@@ -54,9 +54,9 @@ namespace MiviVo
                 int cLo = lo != null ? hdr.Count + 1 : 0; if (lo != null) hdr.Add(L.T("حدِ پایین", "Low limit"));
                 for (int c = 0; c < hdr.Count; c++) d.Cells[1, c + 1].Value = hdr[c];
                 d.Cells[1, 1, 1, hdr.Count].Style.Font.Bold = true;
-                for (int i = 0; i < R.Count; i++)
+                for (int i = 0; i < recs.Count; i++)
                 {
-                    var r = R[i]; int y = i + 2;
+                    var r = recs[i]; int y = i + 2;
                     d.Cells[y, 1].Value = r.Index + 1; d.Cells[y, 2].Value = r.Time; d.Cells[y, 3].Value = r.Temp;
                     // Missing humidity (-1) leaves the cell empty, which the chart shows as a gap.
                     if (r.Hum >= 0) d.Cells[y, 4].Value = r.Hum;
@@ -68,8 +68,8 @@ namespace MiviVo
                 d.Column(1).Width = 7; d.Column(2).Width = 18; for (int c = 3; c <= hdr.Count; c++) d.Column(c).Width = 12;
                 d.View.FreezePanes(2, 1);
 
-                int n = R.Count + 1;
-                if (R.Count > 0)
+                int n = recs.Count + 1;
+                if (recs.Count > 0)
                 {
                     d.Cells[2, 2, n, 2].Style.Numberformat.Format = "yyyy-mm-dd hh:mm";
                     d.Cells[2, 3, n, hdr.Count].Style.Numberformat.Format = "0.0";
@@ -82,30 +82,30 @@ namespace MiviVo
                     ch.DisplayBlanksAs = eDisplayBlanksAs.Span;
                     ch.YAxis.Title.Text = hdr[2];
                     var x = d.Cells[2, 2, n, 2];
-                    Action<ExcelChart, int, Color, double> S = (c, col, k, w) =>
+                    Action<ExcelChart, int, Color, double> addSeries = (c, col, k, w) =>
                     {
                         var e = (ExcelLineChartSerie)c.Series.Add(d.Cells[2, col, n, col], x);
                         e.Header = hdr[col - 1]; e.Marker = eMarkerStyle.None; e.LineColor = k; e.LineWidth = w;
                     };
-                    S(ch, 3, Ink, 1.75);
-                    if (cHi > 0) S(ch, cHi, Red, 1.25);
-                    if (cLo > 0) S(ch, cLo, Red, 1.25);
+                    addSeries(ch, 3, Ink, 1.75);
+                    if (cHi > 0) addSeries(ch, cHi, Red, 1.25);
+                    if (cLo > 0) addSeries(ch, cLo, Red, 1.25);
                     // Humidity gets its own 0–100 % axis on the right, like the report's chart.
                     if (hum)
                     {
                         var hc = ch.PlotArea.ChartTypes.Add(eChartType.Line);
                         hc.UseSecondaryAxis = true; hc.YAxis.MinValue = 0; hc.YAxis.MaxValue = 100;
-                        S(hc, 4, Blue, 1.25);
+                        addSeries(hc, 4, Blue, 1.25);
                     }
                     // Times are categories, not a date axis: Excel's automatic date axis would
                     // stack all readings of one day on a single point.
-                    const string C = "http://schemas.openxmlformats.org/drawingml/2006/chart";
-                    foreach (System.Xml.XmlElement a in ch.ChartXml.GetElementsByTagName("auto", C)) a.SetAttribute("val", "0");
+                    const string ChartNs = "http://schemas.openxmlformats.org/drawingml/2006/chart";
+                    foreach (System.Xml.XmlElement a in ch.ChartXml.GetElementsByTagName("auto", ChartNs)) a.SetAttribute("val", "0");
                     // EPPlus 4 writes a series' spPr (line colour) before its tx (name); the schema,
                     // and so Excel, wants idx, order, tx, spPr, ...
-                    foreach (System.Xml.XmlElement e in ch.ChartXml.GetElementsByTagName("ser", C)) { var t = e["tx", C]; if (t != null) e.InsertAfter(t, e["order", C]); }
+                    foreach (System.Xml.XmlElement e in ch.ChartXml.GetElementsByTagName("ser", ChartNs)) { var t = e["tx", ChartNs]; if (t != null) e.InsertAfter(t, e["order", ChartNs]); }
                 }
-                pk.Save();
+                package.Save();
             }
         }
 

@@ -65,9 +65,9 @@ namespace MiviVo
             sb.AppendLine("# start=" + s.Start);
             sb.AppendLine("# interval=" + s.Interval);
             sb.AppendLine("# unit=" + s.Unit);
-            var L = s.Limits;
-            if (L != null)
-                sb.AppendLine("# limits=" + (L.LoF10 != null ? Proto.N(Proto.F10ToC((short)L.LoF10)) : "") + ";" + (L.HiF10 != null ? Proto.N(Proto.F10ToC((short)L.HiF10)) : "") + ";" + (L.LoHum != null ? L.LoHum.Value.ToString(IC) : "") + ";" + (L.HiHum != null ? L.HiHum.Value.ToString(IC) : ""));
+            var lim = s.Limits;
+            if (lim != null)
+                sb.AppendLine("# limits=" + (lim.LoF10 != null ? Proto.N(Proto.F10ToC(lim.LoF10.Value)) : "") + ";" + (lim.HiF10 != null ? Proto.N(Proto.F10ToC(lim.HiF10.Value)) : "") + ";" + (lim.LoHum != null ? lim.LoHum.Value.ToString(IC) : "") + ";" + (lim.HiHum != null ? lim.HiHum.Value.ToString(IC) : ""));
             sb.AppendLine("Index,DateTime,Shamsi,Temperature,Humidity");
             foreach (var r in s.Recs) sb.Append(r.Index).Append(',').Append(r.Time.ToString("yyyy-MM-dd HH:mm:ss", IC)).Append(',').Append(Proto.Shamsi(r.Time)).Append(',').Append(r.Temp.ToString("0.0", IC)).Append(',').Append(r.Hum >= 0 ? r.Hum.ToString(IC) : "").AppendLine();
             // The UTF8Encoding(true) writes a byte order mark, so spreadsheet programs can detect
@@ -214,13 +214,13 @@ namespace MiviVo
                 var seg = f[0].Trim().Split('/');
                 if (seg.Length != 3) continue;
                 if (seg[0].Length == 4) { order = "YMD"; break; }
-                int n2, n3; if (int.TryParse(seg[1], out n3) && n3 > 12) { order = "MDY"; break; }
-                if (int.TryParse(seg[0], out n2) && n2 > 12) { order = "DMY"; break; }
+                int first, second; if (int.TryParse(seg[1], out second) && second > 12) { order = "MDY"; break; }
+                if (int.TryParse(seg[0], out first) && first > 12) { order = "DMY"; break; }
             }
             // Parses a date and time using the detected order. A two-digit year gets 2000 added,
             // so "24" becomes 2024. A time that does not parse leaves midnight. Impossible dates
             // such as month 13 throw inside new DateTime, and the catch turns that into null.
-            Func<string, string, DateTime?> P = (d, t) =>
+            Func<string, string, DateTime?> parseDate = (d, t) =>
             {
                 var seg = d.Trim().Split('/'); if (seg.Length != 3) return null;
                 int yr, mo, da;
@@ -240,14 +240,14 @@ namespace MiviVo
             // Start becomes Unix seconds. The parsed time has an unspecified kind, so
             // ToUniversalTime treats it as local time before the epoch is subtracted. If no time
             // follows the date, "0:00" is used.
-            if (st != null) { var p = st.Split(' '); var a = P(p[0], p.Length > 1 ? p[1] : "0:00"); if (a != null) s.Start = (uint)(a.Value.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds; }
+            if (st != null) { var p = st.Split(' '); var a = parseDate(p[0], p.Length > 1 ? p[1] : "0:00"); if (a != null) s.Start = (uint)(a.Value.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds; }
             // Adds a pair to Extra only when the value is present, so fields missing from the
             // report leave no empty rows.
-            Action<string, string> X = (k, v) => { if (!string.IsNullOrEmpty(v)) s.Extra.Add(new KeyValuePair<string, string>(k, v)); };
-            X(L.T("شروعِ ضبط", "Recording start"), Field(lines, "Start Time"));
-            X(L.T("پایانِ ضبط", "Recording stop"), Field(lines, "Stop Time"));
-            X(L.T("مدتِ ضبط", "Recording time"), Field(lines, "Recording time"));
-            X(L.T("تعدادِ رکورد", "Records"), Field(lines, "Data Points"));
+            Action<string, string> addExtra = (k, v) => { if (!string.IsNullOrEmpty(v)) s.Extra.Add(new KeyValuePair<string, string>(k, v)); };
+            addExtra(L.T("شروعِ ضبط", "Recording start"), Field(lines, "Start Time"));
+            addExtra(L.T("پایانِ ضبط", "Recording stop"), Field(lines, "Stop Time"));
+            addExtra(L.T("مدتِ ضبط", "Recording time"), Field(lines, "Recording time"));
+            addExtra(L.T("تعدادِ رکورد", "Records"), Field(lines, "Data Points"));
             foreach (var l in lines)
             {
                 var f = l.Split(','); if (f.Length < 2) continue;
@@ -258,7 +258,7 @@ namespace MiviVo
                 {
                     var k = f[0].StartsWith("High Temp") ? L.T("آلارمِ دمای بالا", "High temp alarms") : f[0].StartsWith("Low Temp") ? L.T("آلارمِ دمای پایین", "Low temp alarms")
                           : f[0].StartsWith("High Hum") ? L.T("آلارمِ رطوبتِ بالا", "High hum alarms") : L.T("آلارمِ رطوبتِ پایین", "Low hum alarms");
-                    X(k, f[1].Trim() + (f.Length > 2 && f[2].Trim().Length > 0 ? "  (" + f[2].Trim() + ")" : ""));
+                    addExtra(k, f[1].Trim() + (f.Length > 2 && f[2].Trim().Length > 0 ? "  (" + f[2].Trim() + ")" : ""));
                 }
             }
             foreach (var f in rows)
@@ -266,7 +266,7 @@ namespace MiviVo
                 // Rows whose temperature or date cannot be parsed are skipped. Index is taken from
                 // the running record count, so the indexes stay consecutive even after skipped
                 // rows.
-                var v = Dbl(f[2]); var t = P(f[0], f[1]);
+                var v = Dbl(f[2]); var t = parseDate(f[0], f[1]);
                 if (v == null || t == null) continue;
                 var hh = f.Length > 3 ? Dbl(f[3]) : null;
                 s.Recs.Add(new Rec { Index = s.Recs.Count, Time = t.Value, Temp = v.Value, Hum = hh != null ? (int)Math.Round(hh.Value) : -1 });
@@ -280,10 +280,11 @@ namespace MiviVo
         /// list gives 0/0, which is NaN, so Report calls this only when there are records.
         /// Fahrenheit readings are turned into Celsius first and the result back into Fahrenheit.
         /// </summary>
-        public static double Mkt(IList<Rec> R, bool fahr = false)
+        public static double Mkt(IList<Rec> recs, bool fahr = false)
         {
-            double sum = 0; foreach (var r in R) sum += Math.Exp(-10000.000000000002 / ((fahr ? (r.Temp - 32) * 5 / 9 : r.Temp) + 273.15));
-            double c = 10000.000000000002 / -Math.Log(sum / R.Count) - 273.15;
+            // C is ΔH/R: an activation energy of 83144 J/mol over the gas constant 8.3144 J/(mol·K).
+            double sum = 0; foreach (var r in recs) sum += Math.Exp(-83144 / 8.3144 / ((fahr ? (r.Temp - 32) * 5 / 9 : r.Temp) + 273.15));
+            double c = 83144 / 8.3144 / -Math.Log(sum / recs.Count) - 273.15;
             return fahr ? c * 9 / 5 + 32 : c;
         }
         // returns null if the file is not a USB "DATA REPORT"
@@ -388,7 +389,7 @@ namespace MiviVo
         /// </summary>
         public static string Report(Session s, DevParams p, IList<KeyValuePair<string, string>> info)
         {
-            var R = s.Recs;
+            var recs = s.Recs;
             var sb = new StringBuilder();
             sb.Append("<!DOCTYPE html><html lang='").Append(L.Code).Append("' dir='").Append(L.Rtl ? "rtl" : "ltr").Append("'><head><meta charset='utf-8'>");
             sb.Append("<meta name='viewport' content='width=device-width,initial-scale=1'><title>").Append(E(L.T("گزارش دیتالاگر", "Data logger report"))).Append("</title><style>");
@@ -416,35 +417,35 @@ namespace MiviVo
 
             // The whole readings section is skipped when there are no records. Min, Max, Average
             // and Svg would fail on an empty list.
-            if (R.Count > 0)
+            if (recs.Count > 0)
             {
                 // Limits are converted from the F10 fields to the session's unit, and each one may
                 // be missing on its own.
                 bool fahr = s.Unit.Contains("F");
-                double? hiC = p != null && p.HiF10 != null ? (double?)p.InUnit((short)p.HiF10, fahr) : null;
-                double? loC = p != null && p.LoF10 != null ? (double?)p.InUnit((short)p.LoF10, fahr) : null;
+                double? hiC = p != null && p.HiF10 != null ? (double?)p.InUnit(p.HiF10.Value, fahr) : null;
+                double? loC = p != null && p.LoF10 != null ? (double?)p.InUnit(p.LoF10.Value, fahr) : null;
                 // A reading is out of range only when it lies strictly beyond a limit, so a
                 // reading equal to the limit counts as in range. The table below uses the same
                 // test per row.
-                int viol = R.Count(r => (hiC != null && r.Temp > hiC) || (loC != null && r.Temp < loC));
+                int viol = recs.Count(r => (hiC != null && r.Temp > hiC) || (loC != null && r.Temp < loC));
                 // Humidity statistics use only readings with a value (Hum >= 0), so missing
                 // humidity does not drag the range or the average toward -1.
-                var hums = R.Where(r => r.Hum >= 0).Select(r => (double)r.Hum).ToList();
+                var hums = recs.Where(r => r.Hum >= 0).Select(r => (double)r.Hum).ToList();
                 sb.Append("<h2>").Append(E(L.T("تعدادِ رکورد", "Records"))).Append("</h2><div class='stats'>");
-                Stat(sb, R.Count.ToString("N0", IC), L.T("تعدادِ رکورد", "Records"));
-                Stat(sb, Proto.N(R.Min(r => r.Temp)) + s.Unit, L.T("کمینهٔ دما", "Min temp"));
-                Stat(sb, Proto.N(R.Max(r => r.Temp)) + s.Unit, L.T("بیشینهٔ دما", "Max temp"));
-                Stat(sb, Proto.N(R.Average(r => r.Temp)) + s.Unit, L.T("میانگینِ دما", "Avg temp"));
-                Stat(sb, Proto.N(Mkt(R, fahr)) + s.Unit, L.T("دمای جنبشیِ میانگین (MKT)", "Mean kinetic temp (MKT)"));
+                Stat(sb, recs.Count.ToString("N0", IC), L.T("تعدادِ رکورد", "Records"));
+                Stat(sb, Proto.N(recs.Min(r => r.Temp)) + s.Unit, L.T("کمینهٔ دما", "Min temp"));
+                Stat(sb, Proto.N(recs.Max(r => r.Temp)) + s.Unit, L.T("بیشینهٔ دما", "Max temp"));
+                Stat(sb, Proto.N(recs.Average(r => r.Temp)) + s.Unit, L.T("میانگینِ دما", "Avg temp"));
+                Stat(sb, Proto.N(Mkt(recs, fahr)) + s.Unit, L.T("دمای جنبشیِ میانگین (MKT)", "Mean kinetic temp (MKT)"));
                 if (hums.Count > 0) { Stat(sb, hums.Min() + "–" + hums.Max() + "%", L.T("بازهٔ رطوبت", "Humidity range")); Stat(sb, Proto.N(hums.Average()) + "%", L.T("میانگینِ رطوبت", "Avg humidity")); }
                 // The out-of-range tile appears only when at least one limit is set.
                 if (hiC != null || loC != null) Stat(sb, viol.ToString("N0", IC), L.T("خارج از محدوده", "Out of range"));
                 sb.Append("</div>");
 
-                sb.Append("<div style='margin-top:12px'>").Append(Svg(R, hiC, loC, s.Unit)).Append("</div>");
+                sb.Append("<div style='margin-top:12px'>").Append(Svg(recs, hiC, loC, s.Unit)).Append("</div>");
 
                 sb.Append("<h2>").Append(E(L.T("زمان", "Time"))).Append(" · ").Append(E(L.T("دما", "Temp"))).Append(" · ").Append(E(L.T("رطوبت", "Humidity"))).Append("</h2><div><table><tr><th>#</th><th>").Append(E(L.T("زمان", "Time"))).Append("</th><th>").Append(E(L.T("دما", "Temp"))).Append(" (").Append(E(s.Unit)).Append(")</th><th>").Append(E(L.T("رطوبت", "Humidity"))).Append(" %</th></tr>");
-                foreach (var r in R)
+                foreach (var r in recs)
                 {
                     bool o = (hiC != null && r.Temp > hiC) || (loC != null && r.Temp < loC);
                     // Row numbers are Index + 1. Temperature cells beyond a limit get the 'over'
@@ -466,12 +467,12 @@ namespace MiviVo
         /// humidity axis on the right runs from 0 to 100%. Both scales cover the same pixel band,
         /// so the grid lines serve both.
         /// </summary>
-        private static string Svg(List<Rec> R, double? hi, double? lo, string unit)
+        private static string Svg(List<Rec> recs, double? hi, double? lo, string unit)
         {
             // Plots every step-th reading to limit the number of points: 4500 readings give a step
             // of 3 and 1500 points, while 2999 readings still give a step of 1.
-            int step = Math.Max(1, R.Count / 1500);
-            double tMin = R.Min(r => r.Temp), tMax = R.Max(r => r.Temp);
+            int step = Math.Max(1, recs.Count / 1500);
+            double tMin = recs.Min(r => r.Temp), tMax = recs.Max(r => r.Temp);
             // The range is widened to include the limits so their dashed lines stay inside the
             // plot. A span under 1 degree is opened to 1, so all readings at 20.0 give 19.5 to
             // 20.5. Then 8% padding is added on each side, giving 19.42 to 20.58.
@@ -481,7 +482,7 @@ namespace MiviVo
             double pad = (tMax - tMin) * 0.08; tMax += pad; tMin -= pad;
             // x1 is kept at least one tick after x0, which avoids dividing by zero when there is a
             // single reading or all timestamps are equal.
-            long x0 = R[0].Time.Ticks, x1 = Math.Max(R[R.Count - 1].Time.Ticks, x0 + 1);
+            long x0 = recs[0].Time.Ticks, x1 = Math.Max(recs[recs.Count - 1].Time.Ticks, x0 + 1);
             // plot area: x in [50,916], y [14,264] (leaving two axes)
             Func<DateTime, double> X = d => 50 + (d.Ticks - x0) / (double)(x1 - x0) * 866;
             Func<double, double> Yt = v => 14 + (tMax - v) / (tMax - tMin) * 250;
@@ -509,15 +510,15 @@ namespace MiviVo
                 sb.Append("<text x='").Append(x.ToString("0.#", IC)).Append("' y='").Append(288).Append("' text-anchor='middle' fill='#667'>").Append(E(Proto.AxisDate(d).Replace("\n", " "))).Append("</text>");
             }
             // alarm lines
-            Action<double?, string> hl = (v, c) => { if (v != null) { string y = Yt(v.Value).ToString("0.#", IC); sb.Append("<line x1='").Append(50).Append("' x2='").Append(916).Append("' y1='").Append(y).Append("' y2='").Append(y).Append("' stroke='").Append(c).Append("' stroke-dasharray='6 4'/>"); } };
+            Action<double?, string> limitLine = (v, c) => { if (v != null) { string y = Yt(v.Value).ToString("0.#", IC); sb.Append("<line x1='").Append(50).Append("' x2='").Append(916).Append("' y1='").Append(y).Append("' y2='").Append(y).Append("' stroke='").Append(c).Append("' stroke-dasharray='6 4'/>"); } };
             // Both limits are drawn as dashed lines in the same red; a missing limit draws
             // nothing.
-            hl(hi, "#c8161e"); hl(lo, "#c8161e");
+            limitLine(hi, "#c8161e"); limitLine(lo, "#c8161e");
             // temperature polyline
             var tPts = new StringBuilder(); var hPts = new StringBuilder();
-            for (int i = 0; i < R.Count; i += step)
+            for (int i = 0; i < recs.Count; i += step)
             {
-                var r = R[i]; double x = X(r.Time);
+                var r = recs[i]; double x = X(r.Time);
                 tPts.Append(x.ToString("0.#", IC)).Append(',').Append(Yt(r.Temp).ToString("0.#", IC)).Append(' ');
                 // Humidity points are added only for readings that have a value, so gaps are
                 // bridged by straight segments.
