@@ -205,12 +205,12 @@ namespace MiviVo
             {
                 // In a right-to-left build each line must run right-to-left
                 // (the form's RightToLeft alone leaves a left-aligned line).
-                StringFormat rf = new StringFormat { LineAlignment = StringAlignment.Center, Alignment = StringAlignment.Near };
-                StringFormat lf2 = new StringFormat { LineAlignment = StringAlignment.Center, Alignment = StringAlignment.Far };
+                StringFormat labelFormat = new StringFormat { LineAlignment = StringAlignment.Center, Alignment = StringAlignment.Near };
+                StringFormat valueFormat = new StringFormat { LineAlignment = StringAlignment.Center, Alignment = StringAlignment.Far };
                 if (L.Rtl)
                 {
-                    rf.FormatFlags = StringFormatFlags.DirectionRightToLeft;
-                    lf2.FormatFlags = StringFormatFlags.DirectionRightToLeft;
+                    labelFormat.FormatFlags = StringFormatFlags.DirectionRightToLeft;
+                    valueFormat.FormatFlags = StringFormatFlags.DirectionRightToLeft;
                 }
                 for (int i = 0; i < Rows.Count; i++)
                 {
@@ -218,8 +218,8 @@ namespace MiviVo
                     // Both strings are drawn in the same full-width rectangle; with opposite
                     // alignments the label sits at the reading-start side and the value at the
                     // reading-end side.
-                    g.DrawString(Rows[i][0], lf, lb, r, rf);
-                    g.DrawString(Rows[i][1], vf, vb, r, lf2);
+                    g.DrawString(Rows[i][0], lf, lb, r, labelFormat);
+                    g.DrawString(Rows[i][1], vf, vb, r, valueFormat);
                     // The separator sits on the last pixel row of each band, just above the next
                     // row.
                     g.DrawLine(line, 4, (i + 1) * RowH - 1, Width - 4, (i + 1) * RowH - 1);

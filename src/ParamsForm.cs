@@ -59,7 +59,8 @@ namespace MiviVo
             foreach (int d in DayOpts) cbDays.Items.Add(d);
             // IndexOf returns -1 when p.Days is not in DayOpts (for example 45), so the combo
             // selects 90 instead, which is index 12.
-            int di = p != null ? Array.IndexOf(DayOpts, p.Days) : -1;            cbDays.SelectedIndex = di >= 0 ? di : Array.IndexOf(DayOpts, 90);
+            int di = p != null ? Array.IndexOf(DayOpts, p.Days) : -1;
+            cbDays.SelectedIndex = di >= 0 ? di : Array.IndexOf(DayOpts, 90);
             Row(t, L.T("مدتِ ضبط (روز)", "Recording days"), null, cbDays);
 
             cHi = new CheckBox { AutoSize = true, Checked = p != null && p.HiF10.HasValue };
@@ -89,17 +90,17 @@ namespace MiviVo
                 ForeColor = Color.DimGray, Text = L.T("تیک = آلارم فعال. تغییرات از شروعِ ضبطِ بعدی اعمال می\u200Cشود.", "Tick = alarm enabled. Changes take effect at the next recording start.") };
             t.Controls.Add(note, 0, t.RowCount); t.SetColumnSpan(note, 3); t.RowCount++;
 
-            var fl = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, Anchor = AnchorStyles.Right };
-            var b1 = new Button { Text = L.T("ارسال به دستگاه", "Send to device"), AutoSize = true };
-            var b2 = new Button { Text = L.T("انصراف", "Cancel"), AutoSize = true, DialogResult = DialogResult.Cancel };
+            var buttons = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, Anchor = AnchorStyles.Right };
+            var send = new Button { Text = L.T("ارسال به دستگاه", "Send to device"), AutoSize = true };
+            var cancel = new Button { Text = L.T("انصراف", "Cancel"), AutoSize = true, DialogResult = DialogResult.Cancel };
             // When Build fails, DialogResult stays unset, so the dialog stays open and the user
             // can correct the limits.
-            b1.Click += (s, e) => { if (Build()) DialogResult = DialogResult.OK; };
-            fl.Controls.Add(b1); fl.Controls.Add(b2);
-            t.Controls.Add(fl, 0, t.RowCount); t.SetColumnSpan(fl, 3); t.RowCount++;
+            send.Click += (s, e) => { if (Build()) DialogResult = DialogResult.OK; };
+            buttons.Controls.Add(send); buttons.Controls.Add(cancel);
+            t.Controls.Add(buttons, 0, t.RowCount); t.SetColumnSpan(buttons, 3); t.RowCount++;
 
             Controls.Add(t);
-            CancelButton = b2;
+            CancelButton = cancel;
         }
 
         /// <summary>
@@ -141,9 +142,10 @@ namespace MiviVo
             Proto.Put16(b, (int)nDelay.Value);
             Proto.Put16(b, (int)cbDays.SelectedItem);
             // A disabled temperature limit is sent as a fixed value instead of a converted
-            // temperature: 32767 for the high limit and 32769 for the low limit.
+            // temperature: 32767 for the high limit and -32767 for the low limit, the values
+            // ParseParams reads as unset.
             Proto.Put16(b, cHi.Checked ? Proto.CToF10((double)nHi.Value) : 32767);
-            Proto.Put16(b, cLo.Checked ? Proto.CToF10((double)nLo.Value) : 32769);
+            Proto.Put16(b, cLo.Checked ? Proto.CToF10((double)nLo.Value) : -32767);
             b.Add(cHH.Checked ? (byte)nHH.Value : (byte)0xFF);
             b.Add(cLH.Checked ? (byte)nLH.Value : (byte)0xFF);
             b.Add((byte)nAdv.Value);
