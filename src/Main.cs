@@ -25,14 +25,14 @@ namespace MiviVo
         {
             // The --tray flag is matched without regard to case. It is passed to MainForm, and it
             // also stops a second instance from signalling the first.
-            bool start = Array.Exists(args, a => a.Equals("--tray", StringComparison.OrdinalIgnoreCase));
+            bool tray = Array.Exists(args, a => a.Equals("--tray", StringComparison.OrdinalIgnoreCase));
             bool isNew;
             var mutex = new Mutex(true, "GalroDex.Single", out isNew);
             if (!isNew)
             {
                 // If opening the show event throws, the error is ignored and the second launch
                 // still returns.
-                if (!start)
+                if (!tray)
                     try { EventWaitHandle.OpenExisting(ShowEvent).Set(); }
                     catch (Exception) { }
                 return;
@@ -43,7 +43,7 @@ namespace MiviVo
             Application.ThreadException += (s, e) =>
                 MessageBox.Show(e.Exception.ToString(), "RendaLix Logger");
 
-            var form = new MainForm(start);
+            var form = new MainForm(tray);
             // AutoReset means each Set wakes the listener exactly once. A repeated launch
             // therefore raises one ShowMain per signal.
             var show = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEvent);

@@ -152,12 +152,12 @@ namespace MiviVo
             int delay = prm != null ? prm.Delay : 0;
             // The 0xF8 mask keeps the upper five bits of Flags and replaces the low three: 2 when
             // a start delay is set, otherwise 1.
-            cur.Flags = (byte)((cur.Flags & 0xF8) | ((delay > 0 ? 2 : 1)));
+            cur.Flags = (byte)((cur.Flags & 0xF8) | (delay > 0 ? 2 : 1));
             cur.StartTs = Proto.NowUnix(); cur.HasData = true; UpsertScan(cur);
-            var fileAf = Store.DevFile(cur.Mac); var oldAf = Store.LoadOwn(fileAf);
+            var file = Store.DevFile(cur.Mac); var old = Store.LoadOwn(file);
             // The stored session belongs to the previous recording, so it is archived and the view
             // is cleared.
-            if (oldAf != null) Archive(fileAf, oldAf);
+            if (old != null) Archive(file, old);
             data = new Session(); ShowData();
             await ReadParams();
             RefreshDevInfo();
@@ -187,10 +187,10 @@ namespace MiviVo
         async Task ChangeSettings()
         {
             if (prm == null) await ReadParams();
-            byte[] pay;
+            byte[] payload;
             // Cancelling the dialog returns before anything is sent to the device.
-            using (var f = new ParamsForm(prm, cur.Fahr, Proto.HasHumidity(cur.Model))) { if (f.ShowDialog(this) != DialogResult.OK) return; pay = f.Result; }
-            byte[] r = await link.Cmd(5, pay, 5000);
+            using (var f = new ParamsForm(prm, cur.Fahr, Proto.HasHumidity(cur.Model))) { if (f.ShowDialog(this) != DialogResult.OK) return; payload = f.Result; }
+            byte[] r = await link.Cmd(5, payload, 5000);
             if (AckOk(r, L.T("تنظیمات", "Parameters"))) { await ReadParams(); RefreshDevInfo(); ShowData(); SetStatus(L.T("تنظیمات ذخیره شد (از شروعِ ضبطِ بعدی اعمال می‌شود)", "Parameters saved (apply from next recording start)")); }
         }
 

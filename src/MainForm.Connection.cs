@@ -147,7 +147,7 @@ namespace MiviVo
             {
                 pw = Ui.Prompt(this, L.T("رمزِ دستگاه", "Device password"),
                                L.T("این دستگاه رمز دارد. رمزِ ۴ رقمی را وارد کنید:", "This device is password-protected. Enter the 4-digit password:"),
-                               "", new Func<string, string>(ValidPwd));
+                               "", ValidPwd);
                 // A null from the prompt means the user cancelled.
                 if (pw == null) return;
             }
@@ -174,12 +174,12 @@ namespace MiviVo
         async Task<Link> OpenLink(AdvInfo a, bool auto, string pw)
         {
             var l = new Link();
-            // Devices that are not loggers get the fixed version 225.
-            l.Ver = a.IsLogger ? a.Ver : (byte)225;
+            // Devices that are not loggers get the fixed version 0xE1.
+            l.Ver = a.IsLogger ? a.Ver : (byte)0xE1;
             l.Log += AddLog;
-            // Link events are passed through Ui_ before they reach the form handlers.
-            l.Realtime += d => Ui_(new Action(() => OnRealtime(l, d)));
-            l.Lost += () => Ui_(new Action(() => OnLost(l)));
+            // Link events are passed through OnUiThread before they reach the form handlers.
+            l.Realtime += d => OnUiThread(() => OnRealtime(l, d));
+            l.Lost += () => OnUiThread(() => OnLost(l));
             try
             {
                 AddLog("---- connect " + a.Mac + " ----");
@@ -192,7 +192,7 @@ namespace MiviVo
                 {
                     pw = Ui.Prompt(this, L.T("رمزِ دستگاه", "Device password"),
                                    L.T("رمز اشتباه است یا دستگاه رمز می\u200Cخواهد. رمزِ ۴ رقمی:", "Wrong or missing password. Enter the 4-digit password:"),
-                                   "", new Func<string, string>(ValidPwd));
+                                   "", ValidPwd);
                     if (pw == null) throw new OperationCanceledException();
                     ack = await l.Cmd(7, KeepPayload(true, pw), 5000);
                 }
@@ -235,7 +235,7 @@ namespace MiviVo
             UpsertScan(a);
             // Command 2 reads the name, and NUL and space padding are trimmed. A timeout or an
             // empty result falls back to the advertised name.
-            byte[] nm = await l.Cmd((byte)2, new byte[] { 1 }, 5000);
+            byte[] nm = await l.Cmd(2, new byte[] { 1 }, 5000);
             curName = nm == null ? a.Name : Encoding.ASCII.GetString(nm).Trim('\0', ' ');
             if (curName.Length == 0) curName = a.Name;
             // ReadParams uses the link field, so link must be set before this call.
@@ -290,7 +290,7 @@ namespace MiviVo
 
         async Task ReadParams()
         {
-            byte[] raw = await link.Cmd((byte)4, new byte[] { 1 }, 5000);
+            byte[] raw = await link.Cmd(4, new byte[] { 1 }, 5000);
             DevParams p = Proto.ParseParams(raw);
             // When parsing fails, prm keeps its earlier value and the raw reply, or "timeout",
             // goes to the log.

@@ -46,24 +46,24 @@ namespace MiviVo
                 devStrip.Controls.Add(new Label { Text = L.T("دستگاه‌های فعال:", "Active devices:"), AutoSize = true, Margin = new Padding(0, 18, 10, 0), ForeColor = Theme.Muted, Font = new Font("Segoe UI Semibold", 10f) });
                 foreach (var d in devs)
                 {
-                    // A is a per-iteration copy captured by the click handler; selection is tested
-                    // by reference identity with cur, not by address.
-                    var A = d; bool sel = (object)A == (object)cur;
-                    var x = new Button
+                    // The click handler captures d; selection is tested by reference identity with
+                    // cur, not by address.
+                    bool sel = d == cur;
+                    var b = new Button
                     {
-                        Tag = A, AutoSize = false, Size = new Size(250, 54),
+                        Tag = d, AutoSize = false, Size = new Size(250, 54),
                         FlatStyle = FlatStyle.Flat, Margin = new Padding(0, 0, 8, 6), Cursor = Cursors.Hand,
                         BackColor = sel ? Theme.Red : Color.White,
                         ForeColor = sel ? Color.White : Theme.Ink,
                         Font = new Font("Segoe UI Semibold", 9.5f),
                         UseMnemonic = false
                     };
-                    x.FlatAppearance.BorderSize = 2;
-                    x.FlatAppearance.BorderColor = sel ? Theme.Red : Theme.Green;
-                    x.FlatAppearance.MouseOverBackColor = sel ? Theme.RedDark : Theme.RedSoft;
+                    b.FlatAppearance.BorderSize = 2;
+                    b.FlatAppearance.BorderColor = sel ? Theme.Red : Theme.Green;
+                    b.FlatAppearance.MouseOverBackColor = sel ? Theme.RedDark : Theme.RedSoft;
                     // Clicking the already selected device does nothing.
-                    x.Click += (s2, e2) => { if ((object)A != (object)cur) SelectDevice(A, true); };
-                    devStrip.Controls.Add(x);
+                    b.Click += (s2, e2) => { if (d != cur) SelectDevice(d, true); };
+                    devStrip.Controls.Add(b);
                 }
                 // The trailing button opens the tScan tab; its text becomes a connect hint when no
                 // logger qualifies.
@@ -84,9 +84,9 @@ namespace MiviVo
             }
             // Runs on every call; controls whose Tag is not an AdvInfo, the label and the trailing
             // button, are skipped.
-            foreach (Control C in devStrip.Controls)
+            foreach (Control c in devStrip.Controls)
             {
-                var x = C.Tag as AdvInfo;
+                var x = c.Tag as AdvInfo;
                 if (x == null) continue;
                 string sn = SerialOf(x);
                 // First line: display name and the last four serial characters, or the whole
@@ -97,7 +97,7 @@ namespace MiviVo
                             + (x.HasData ? Proto.N(x.Temp) + (x.Fahr ? "°F" : "°C") + (x.Hum >= 0 ? "     " + x.Hum + "%" : "") + "     " + (UsbOnly(x) ? "🔌 USB" : Proto.StatusText(x.Status))
                                          : x.Usb ? "🔌 USB" : "—");
                 // Assigning only on change avoids repainting every button each call.
-                if (C.Text != t) C.Text = t;
+                if (c.Text != t) c.Text = t;
             }
         }
 
@@ -125,10 +125,10 @@ namespace MiviVo
             // Rows with a serial in connOrder come first by its position; others follow at 100000
             // plus their foundOrder index, so an address missing from foundOrder gets 99999 and
             // sorts before found ones.
-            Func<AdvInfo, int> ok = v => { int k = connOrder.IndexOf(SerialOf(v)); return k < 0 ? 100000 + foundOrder.IndexOf(v.Addr) : k; };
+            Func<AdvInfo, int> rank = v => { int k = connOrder.IndexOf(SerialOf(v)); return k < 0 ? 100000 + foundOrder.IndexOf(v.Addr) : k; };
             // No is the count before the add, so rows are numbered from 1; Live means data within
             // 45 seconds, Fresh means linked or seen within 60.
-            foreach (var v in seen.Values.Where(v => v.IsLogger).OrderBy(ok))
+            foreach (var v in seen.Values.Where(v => v.IsLogger).OrderBy(rank))
                 devRows.Items.Add(new DeviceRows.Item { Addr = v.Addr, Name = DisplayName(v) + " · " + (v.Model == 0x93 ? "MHT-60B" : Proto.ModelName(v.Model)), Serial = SerialOf(v), No = devRows.Items.Count + 1, Connected = links.ContainsKey(v.Addr), Usb = v.Usb, Live = v.HasData && (DateTime.Now - v.Seen).TotalSeconds < 45, Fresh = links.ContainsKey(v.Addr) || (DateTime.Now - v.Seen).TotalSeconds < 60, Selected = x != null && x.Addr == v.Addr });
             devRows.Invalidate();
         }
@@ -333,15 +333,15 @@ namespace MiviVo
         List<KeyValuePair<string, string>> ReportInfo(Session d, DevParams p)
         {
             var info = new List<KeyValuePair<string, string>>();
-            Action<string, string> A = (k, v) => info.Add(new KeyValuePair<string, string>(k, v));
-            A(L.T("برند", "Brand"), "RendaLix"); A(L.T("مدل", "Model"), d.Model.Length > 0 ? d.Model : "MHT-60B"); A(L.T("دستگاه", "Device"), d.Name);
+            Action<string, string> add = (k, v) => info.Add(new KeyValuePair<string, string>(k, v));
+            add(L.T("برند", "Brand"), "RendaLix"); add(L.T("مدل", "Model"), d.Model.Length > 0 ? d.Model : "MHT-60B"); add(L.T("دستگاه", "Device"), d.Name);
             // The serial is the MAC with colons removed, in lower case.
-            if (d.Mac.Length > 0) A(L.T("سریال", "Serial No."), d.Mac.Replace(":", "").ToLowerInvariant());
-            if (d.Start > 0) A(L.T("شروعِ ضبط", "Recording start"), Proto.Fmt(Proto.FromUnix(d.Start)));
-            if (d.Recs.Count > 0) A(L.T("بازهٔ داده", "Data period"), Proto.Fmt(d.Recs[0].Time) + " → " + Proto.Fmt(d.Recs[d.Recs.Count - 1].Time));
-            if (d.Interval > 0) A(L.T("فاصلهٔ ضبط", "Interval"), d.Interval + L.T(" دقیقه", " min"));
-            if (p != null && (p.LoF10 != null || p.HiF10 != null)) A(L.T("حدِ مجازِ دما", "Temp limits"), (p.LoF10 != null ? Proto.N(Proto.F10ToC(p.LoF10.Value)) : "—") + " … " + (p.HiF10 != null ? Proto.N(Proto.F10ToC(p.HiF10.Value)) : "—") + " °C");
-            if (p != null && (p.LoHum != null || p.HiHum != null)) A(L.T("حدِ مجازِ رطوبت", "Humidity limits"), (p.LoHum != null ? p.LoHum.ToString() : "—") + " … " + (p.HiHum != null ? p.HiHum.ToString() : "—") + " %");
+            if (d.Mac.Length > 0) add(L.T("سریال", "Serial No."), d.Mac.Replace(":", "").ToLowerInvariant());
+            if (d.Start > 0) add(L.T("شروعِ ضبط", "Recording start"), Proto.Fmt(Proto.FromUnix(d.Start)));
+            if (d.Recs.Count > 0) add(L.T("بازهٔ داده", "Data period"), Proto.Fmt(d.Recs[0].Time) + " → " + Proto.Fmt(d.Recs[d.Recs.Count - 1].Time));
+            if (d.Interval > 0) add(L.T("فاصلهٔ ضبط", "Interval"), d.Interval + L.T(" دقیقه", " min"));
+            if (p != null && (p.LoF10 != null || p.HiF10 != null)) add(L.T("حدِ مجازِ دما", "Temp limits"), (p.LoF10 != null ? Proto.N(Proto.F10ToC(p.LoF10.Value)) : "—") + " … " + (p.HiF10 != null ? Proto.N(Proto.F10ToC(p.HiF10.Value)) : "—") + " °C");
+            if (p != null && (p.LoHum != null || p.HiHum != null)) add(L.T("حدِ مجازِ رطوبت", "Humidity limits"), (p.LoHum != null ? p.LoHum.ToString() : "—") + " … " + (p.HiHum != null ? p.HiHum.ToString() : "—") + " %");
             return info;
         }
 
@@ -361,14 +361,14 @@ namespace MiviVo
 
         void ExportCsv()
         {
-            var R = ReportData();
-            if (R == null) { Err(L.T("داده‌ای برای خروجی نیست", "Nothing to export")); return; }
+            var session = ReportData();
+            if (session == null) { Err(L.T("داده‌ای برای خروجی نیست", "Nothing to export")); return; }
             // The session's own limits take precedence over Lim.
-            var dp = R.Limits ?? Lim;
+            var dp = session.Limits ?? Lim;
             using (var d = new SaveFileDialog
             {
                 Filter = "Excel (*.xlsx)|*.xlsx|CSV (*.csv)|*.csv",
-                FileName = BaseNameOf(R) + ".xlsx",
+                FileName = BaseNameOf(session) + ".xlsx",
                 InitialDirectory = ReportDir
             })
             {
@@ -377,8 +377,8 @@ namespace MiviVo
                 {
                     // The chosen name's extension decides the format: .csv goes through
                     // Store.Save, anything else is written as xlsx with limits and header info.
-                    if (d.FileName.EndsWith(".csv", StringComparison.OrdinalIgnoreCase)) Store.Save(d.FileName, R);
-                    else Export.Xlsx(d.FileName, R, dp, ReportInfo(R, dp));
+                    if (d.FileName.EndsWith(".csv", StringComparison.OrdinalIgnoreCase)) Store.Save(d.FileName, session);
+                    else Export.Xlsx(d.FileName, session, dp, ReportInfo(session, dp));
                     SetStatus(L.T("ذخیره شد: ", "Saved: ") + Path.GetFileName(d.FileName));
                     // Opening the saved file is best effort; failure here is ignored and not
                     // reported as an export error.

@@ -23,11 +23,11 @@ partial class MainForm : Form {
         trayMode = true;
         allowShow = !startInTray;
 
-        string ld = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         // SaveSettings always writes to this path; the file in the older folder is only read, as a
         // fallback while this one does not exist yet.
-        settingsPath = Path.Combine(ld, "GalroDex", "settings.ini");
-        string oldSettings = Path.Combine(ld, "SelvaRo", "settings.ini");
+        settingsPath = Path.Combine(appData, "GalroDex", "settings.ini");
+        string oldSettings = Path.Combine(appData, "SelvaRo", "settings.ini");
         LoadSettings(File.Exists(settingsPath) ? settingsPath : oldSettings);
         LoadAliases();
         LoadKnown();
@@ -238,11 +238,11 @@ partial class MainForm : Form {
     enum Kind { Normal, Primary, Danger }
 
     /// <summary>
-    /// Creates a flat, auto-sized button in one of three looks. Buttons made with enable are
+    /// Creates a flat, auto-sized button in one of three looks. Buttons made with deviceOnly are
     /// collected in devOnly, and since BuildUI resets that list, it only ever holds buttons of the
     /// current build.
     /// </summary>
-    Button Btn(string text, EventHandler h, bool enable, Kind kind = Kind.Normal)
+    Button Btn(string text, EventHandler h, bool deviceOnly, Kind kind = Kind.Normal)
     {
         var b = new Button {
             // در WinForms هر & یک نشانهٔ میان‌بر است
@@ -265,7 +265,7 @@ partial class MainForm : Form {
             b.FlatAppearance.MouseOverBackColor = Theme.RedSoft;
         }
         b.Click += h;
-        if (enable) devOnly.Add(b);
+        if (deviceOnly) devOnly.Add(b);
         return b;
     }
 
@@ -295,7 +295,7 @@ partial class MainForm : Form {
     void BuildScanTab()
     {
         // نوار کنترلِ سراسری
-        var save = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true,
+        var bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true,
             WrapContents = true, Padding = new Padding(0, 0, 0, 6) };
         // bScan is created without text, and UpdateScanButton is called at the end of this method.
         // A click stops or starts scanning depending on the scanning flag.
@@ -313,7 +313,7 @@ partial class MainForm : Form {
             foreach (AdvInfo a in seen.Values) UpsertScan(a);
         };
         Button bEditScan = Btn(L.T("✎ ویرایشِ نام", "✎ Edit name"), (s, e) => EditName(SelectedAdv()), false);
-        save.Controls.AddRange(new Control[] { bConnect, bScan, bEditScan, chAll });
+        bar.Controls.AddRange(new Control[] { bConnect, bScan, bEditScan, chAll });
 
         lblScanHint = new Label { Dock = DockStyle.Bottom, Height = 48,
             ForeColor = Theme.Muted, Padding = new Padding(8, 6, 8, 4),
@@ -326,7 +326,7 @@ partial class MainForm : Form {
         lvScan.GridLines = true;
         // Each pair holds the header text and the width in pixels as a string, parsed by the loop
         // below; the thirteen columns appear in this order.
-        string[][] dvcols = {
+        string[][] columns = {
             new[] { L.T("نام","Name"), "150" },
             new[] { L.T("مدل","Model"), "150" },
             new[] { "MAC", "140" },
@@ -340,12 +340,12 @@ partial class MainForm : Form {
             new[] { L.T("فریمور","FW"), "60" },
             new[] { L.T("آخرین سیگنال","Last seen"), "90" },
             new[] { L.T("دادهٔ خام","Raw"), "260" } };
-        foreach (var c in dvcols) lvScan.Columns.Add(c[0], int.Parse(c[1]));
+        foreach (var c in columns) lvScan.Columns.Add(c[0], int.Parse(c[1]));
         lvScan.DoubleClick += (s, e) => ConnectSelected();
-        ContextMenuStrip dvm = new ContextMenuStrip { RightToLeft = RightToLeft };
-        dvm.Items.Add(L.T("🔗 اتصال", "🔗 Connect"), null, (s, e) => ConnectSelected());
-        dvm.Items.Add(L.T("✎ ویرایشِ نام", "✎ Edit name"), null, (s, e) => EditName(SelectedAdv()));
-        lvScan.ContextMenuStrip = dvm;
+        ContextMenuStrip menu = new ContextMenuStrip { RightToLeft = RightToLeft };
+        menu.Items.Add(L.T("🔗 اتصال", "🔗 Connect"), null, (s, e) => ConnectSelected());
+        menu.Items.Add(L.T("✎ ویرایشِ نام", "✎ Edit name"), null, (s, e) => EditName(SelectedAdv()));
+        lvScan.ContextMenuStrip = menu;
         // F2 gives a keyboard route to the same rename that the button and context menu offer.
         lvScan.KeyDown += (s, e) => {
             if (e.KeyCode == Keys.F2) EditName(SelectedAdv());
@@ -396,12 +396,12 @@ partial class MainForm : Form {
         side.Controls.Add(dview);
         side.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 4, BackColor = Theme.Red });
 
-        // The toolbar named save docks at the top first, then the hint takes the bottom and side
+        // The toolbar bar docks at the top first, then the hint takes the bottom and side
         // the starting edge, and leftArea fills the remaining centre.
         tScan.Controls.Add(leftArea);
         tScan.Controls.Add(side);
         tScan.Controls.Add(lblScanHint);
-        tScan.Controls.Add(save);
+        tScan.Controls.Add(bar);
         UpdateScanButton();
     }
 }

@@ -3,8 +3,8 @@
  * calls. The device tab has a button row, a side panel of live values and device info, and a chart
  * above a virtual-mode grid. Chart and grid both read the shared data.Recs list, and the grid
  * marks temperatures outside the Lim limits in red. Work from other threads reaches the controls
- * through Ui_, which posts to the UI thread. SetBusy sets the shared busy flag, the progress bar,
- * the status text and the button states together, ending with UpdateButtons.
+ * through OnUiThread, which posts to the UI thread. SetBusy sets the shared busy flag, the progress
+ * bar, the status text and the button states together, ending with UpdateButtons.
  */
 using System;
 using System.Drawing;
@@ -33,22 +33,22 @@ partial class MainForm : Form
         // file, Excel and zoom buttons call their handlers directly. The zoom reset checks
         // ChartAreas.Count first, and ZoomReset(0) undoes every stored zoom level at once.
         devBtns.Controls.AddRange(new Control[] {
-            Btn(L.T("⬇ دریافتِ داده‌های جدید", "⬇ Download new data"), DevAction(L.T("دریافتِ داده…","Downloading…"), () => Download(false)), enable: true, kind: Kind.Primary),
-            Btn(L.T("📄 دریافتِ گزارش (PDF)", "📄 Get report (PDF)"), (s, e) => ExportReport(), enable: false, kind: Kind.Primary),
-            Btn(L.T("⟲ دریافتِ کاملِ دوباره", "⟲ Download all again"), DevAction(L.T("دریافتِ داده…","Downloading…"), () => Download(true)), enable: true, kind: Kind.Normal),
-            Btn(L.T("▶ شروعِ ضبط", "▶ Start recording"), DevAction("", () => StartRec()), enable: true),
-            Btn(L.T("■ توقفِ ضبط", "■ Stop recording"), DevAction("", () => StopRec()), enable: true),
-            Btn(L.T("⚙ تنظیمات", "⚙ Parameters"), DevAction("", () => ChangeSettings()), enable: true),
-            Btn(L.T("🕒 تنظیمِ ساعت", "🕒 Sync clock"), DevAction("", () => SyncClock()), enable: true),
-            Btn(L.T("✎ ویرایشِ نام", "✎ Edit name"), (s, e) => EditName(cur), enable: false),
-            Btn(L.T("✎ تغییرِ نام", "✎ Rename"), DevAction("", () => RenameDev()), enable: true),
-            Btn(L.T("🔒 رمز", "🔒 Password"), DevAction("", () => ChangePassword()), enable: true),
-            Btn(L.T("🗑 ریستِ دستگاه (پاک‌کردنِ حافظه)", "🗑 Reset device (erase memory)"), DevAction("", () => ResetDevice()), enable: true, kind: Kind.Danger),
-            Btn(L.T("✕ قطعِ اتصال", "✕ Disconnect"), async (s, e) => await Disconnect(), enable: true, kind: Kind.Danger),
-            Btn(L.T("📂 بازکردنِ فایل", "📂 Open file"), (s, e) => OpenFile(), enable: false),
-            Btn(L.T("📊 خروجیِ اکسل (با نمودار)", "📊 Excel (with chart)"), (s, e) => ExportCsv(), enable: false),
+            Btn(L.T("⬇ دریافتِ داده‌های جدید", "⬇ Download new data"), DevAction(L.T("دریافتِ داده…","Downloading…"), () => Download(false)), deviceOnly: true, kind: Kind.Primary),
+            Btn(L.T("📄 دریافتِ گزارش (PDF)", "📄 Get report (PDF)"), (s, e) => ExportReport(), deviceOnly: false, kind: Kind.Primary),
+            Btn(L.T("⟲ دریافتِ کاملِ دوباره", "⟲ Download all again"), DevAction(L.T("دریافتِ داده…","Downloading…"), () => Download(true)), deviceOnly: true, kind: Kind.Normal),
+            Btn(L.T("▶ شروعِ ضبط", "▶ Start recording"), DevAction("", () => StartRec()), deviceOnly: true),
+            Btn(L.T("■ توقفِ ضبط", "■ Stop recording"), DevAction("", () => StopRec()), deviceOnly: true),
+            Btn(L.T("⚙ تنظیمات", "⚙ Parameters"), DevAction("", () => ChangeSettings()), deviceOnly: true),
+            Btn(L.T("🕒 تنظیمِ ساعت", "🕒 Sync clock"), DevAction("", () => SyncClock()), deviceOnly: true),
+            Btn(L.T("✎ ویرایشِ نام", "✎ Edit name"), (s, e) => EditName(cur), deviceOnly: false),
+            Btn(L.T("✎ تغییرِ نام", "✎ Rename"), DevAction("", () => RenameDev()), deviceOnly: true),
+            Btn(L.T("🔒 رمز", "🔒 Password"), DevAction("", () => ChangePassword()), deviceOnly: true),
+            Btn(L.T("🗑 ریستِ دستگاه (پاک‌کردنِ حافظه)", "🗑 Reset device (erase memory)"), DevAction("", () => ResetDevice()), deviceOnly: true, kind: Kind.Danger),
+            Btn(L.T("✕ قطعِ اتصال", "✕ Disconnect"), async (s, e) => await Disconnect(), deviceOnly: true, kind: Kind.Danger),
+            Btn(L.T("📂 بازکردنِ فایل", "📂 Open file"), (s, e) => OpenFile(), deviceOnly: false),
+            Btn(L.T("📊 خروجیِ اکسل (با نمودار)", "📊 Excel (with chart)"), (s, e) => ExportCsv(), deviceOnly: false),
             Btn(L.T("🔍 بازنشانیِ زوم", "🔍 Reset zoom"),
-                (s, e) => { if (chart.ChartAreas.Count > 0) chart.ChartAreas[0].AxisX.ScaleView.ZoomReset(0); }, enable: false)
+                (s, e) => { if (chart.ChartAreas.Count > 0) chart.ChartAreas[0].AxisX.ScaleView.ZoomReset(0); }, deviceOnly: false)
         });
         // The checkbox starts from autoDl and writes back to it on each toggle.
         chAuto = new CheckBox { Text = L.T("دریافتِ خودکار", "Auto download"), AutoSize = true, Checked = autoDl,
@@ -256,10 +256,10 @@ partial class MainForm : Form
         var top = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true,
                                         Padding = new Padding(0, 0, 0, 6) };
         top.Controls.AddRange(new Control[] {
-            Btn(L.T("📊 نمایش در نمودار", "📊 Show in chart"), (s, e) => UsbImport(), enable: false, kind: Kind.Primary),
-            Btn(L.T("↗ بازکردنِ فایل", "↗ Open file"), (s, e) => UsbOpen(false), enable: false),
-            Btn(L.T("📁 بازکردنِ درایو", "📁 Open drive"), (s, e) => UsbOpen(true), enable: false),
-            Btn(L.T("⟳ تازه‌سازی", "⟳ Refresh"), (s, e) => { usbSig = ""; ScanUsb(); }, enable: false)
+            Btn(L.T("📊 نمایش در نمودار", "📊 Show in chart"), (s, e) => UsbImport(), deviceOnly: false, kind: Kind.Primary),
+            Btn(L.T("↗ بازکردنِ فایل", "↗ Open file"), (s, e) => UsbOpen(false), deviceOnly: false),
+            Btn(L.T("📁 بازکردنِ درایو", "📁 Open drive"), (s, e) => UsbOpen(true), deviceOnly: false),
+            Btn(L.T("⟳ تازه‌سازی", "⟳ Refresh"), (s, e) => { usbSig = ""; ScanUsb(); }, deviceOnly: false)
         });
         lblUsb = new Label { Dock = DockStyle.Top, Height = 64, ForeColor = Theme.Muted,
                              BackColor = Theme.Soft,
@@ -296,13 +296,13 @@ partial class MainForm : Form
         var top = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true,
                                         Padding = new Padding(0, 0, 0, 6) };
         // Clears both the buffer and the text box so they stay matched.
-        top.Controls.Add(Btn(L.T("پاک‌کردن", "Clear"), (s, e) => { logSb.Clear(); txtLog.Clear(); }, enable: false));
+        top.Controls.Add(Btn(L.T("پاک‌کردن", "Clear"), (s, e) => { logSb.Clear(); txtLog.Clear(); }, deviceOnly: false));
         top.Controls.Add(Btn(L.T("کپی", "Copy"), (s, e) =>
         {
             // Clipboard.SetText throws on an empty string, so the copy only runs when the buffer
             // has text.
             if (logSb.Length > 0) Clipboard.SetText(logSb.ToString());
-        }, enable: false));
+        }, deviceOnly: false));
         txtLog = new TextBox
         {
             Dock = DockStyle.Fill, Multiline = true, ScrollBars = ScrollBars.Both,
@@ -324,19 +324,19 @@ partial class MainForm : Form
     /// BeginInvoke only queues it and returns, so the action runs later. On the UI thread it runs
     /// at once.
     /// </summary>
-    private void Ui_(Action a)
+    private void OnUiThread(Action a)
     {
         if (IsDisposed) return;
         if (InvokeRequired) BeginInvoke(a); else a();
     }
 
     /// <summary>
-    /// Every log write goes through Ui_, so the buffer and the text box are only touched on the UI
-    /// thread. Each line is stamped with the local time to the millisecond.
+    /// Every log write goes through OnUiThread, so the buffer and the text box are only touched on
+    /// the UI thread. Each line is stamped with the local time to the millisecond.
     /// </summary>
     private void AddLog(string s)
     {
-        Ui_(() =>
+        OnUiThread(() =>
         {
             string line = DateTime.Now.ToString("HH:mm:ss.fff", IC) + "  " + s + Environment.NewLine;
             logSb.Append(line);

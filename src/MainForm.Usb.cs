@@ -3,9 +3,9 @@
  * archive under Store.Root, and CSV reports are parsed and matched to device entries by MAC. Those
  * entries live in the same seen, foundOrder, usbSessions and prmOf collections the Bluetooth scan
  * uses, so a logger known by radio and by cable is one row. The file also restarts scanning when
- * the watcher stops while wantScan is set, and routes download progress through Ui_. On close it
- * either hides the form to the tray, or stops scanning and waits for every link to close before
- * closing for real.
+ * the watcher stops while wantScan is set, and routes download progress through OnUiThread. On
+ * close it either hides the form to the tray, or stops scanning and waits for every link to close
+ * before closing for real.
  */
 using System;
 using System.Collections.Generic;
@@ -176,7 +176,7 @@ namespace MiviVo
         // scanning
         void OnWatcherStopped(BluetoothLEAdvertisementWatcher s, BluetoothLEAdvertisementWatcherStoppedEventArgs e)
         {
-            Ui_(new Action(() =>
+            OnUiThread(() =>
             {
                 scanning = false;
                 UpdateScanButton();
@@ -195,12 +195,12 @@ namespace MiviVo
                     t.Tick += (s2, e2) => { t.Stop(); t.Dispose(); if (wantScan && !scanning) StartScan(); };
                     t.Start();
                 }
-            }));
+            });
         }
 
         void OnDownloadProgress(int got, int tot)
         {
-            Ui_(new Action(() =>
+            OnUiThread(() =>
             {
                 // A non-positive total is ignored, and Math.Min keeps Value within Maximum, e.g.
                 // 1200 of 1000 shows 1000.
@@ -208,7 +208,7 @@ namespace MiviVo
                 prog.Maximum = Math.Max(1, tot);
                 prog.Value = Math.Min(tot, got);
                 SetStatus(L.T("دریافتِ داده: ", "Downloading: ") + got.ToString("N0", IC) + " / " + tot.ToString("N0", IC));
-            }));
+            });
         }
 
         // tray

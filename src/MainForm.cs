@@ -172,7 +172,7 @@ namespace MiviVo {
 
         /// <summary>
         /// Runs on the watcher's thread: the manufacturer-specific section (type 0xFF) is the frame
-        /// ParseAdv reads, and everything else happens on the UI thread through Ui_.
+        /// ParseAdv reads, and everything else happens on the UI thread through OnUiThread.
         /// </summary>
         private void OnAdvertisement(BluetoothLEAdvertisementWatcher w, BluetoothLEAdvertisementReceivedEventArgs e) {
             byte[] raw = new byte[0];
@@ -184,7 +184,7 @@ namespace MiviVo {
             ulong addr = e.BluetoothAddress;
             short rssi = e.RawSignalStrengthInDBm;
             string name = e.Advertisement.LocalName;
-            Ui_(() => {
+            OnUiThread(() => {
                 AdvInfo a;
                 bool isNew = !seen.TryGetValue(addr, out a);
                 if (isNew)
@@ -327,7 +327,7 @@ namespace MiviVo {
                     if (ulong.TryParse(line.Trim(), System.Globalization.NumberStyles.HexNumber, IC, out addr) && !seen.ContainsKey(addr)) {
                         // Seen is DateTime.MinValue, so age checks such as the one in UsbOnly
                         // treat the device as long unheard.
-                        seen[addr] = new AdvInfo { Addr = addr, Mac = Proto.MacOf(addr), IsLogger = true, Model = 147, Seen = DateTime.MinValue };
+                        seen[addr] = new AdvInfo { Addr = addr, Mac = Proto.MacOf(addr), IsLogger = true, Model = 0x93, Seen = DateTime.MinValue };
                         foundOrder.Add(addr);
                     }
                 }
@@ -450,7 +450,7 @@ namespace MiviVo {
                     DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", IC) + "\t" + SerialOf(a) + "\t" + src
                     + "\tflags=0x" + a.Flags.ToString("X2")
                     + "\tstart=" + a.StartTs
-                    + (a.StartTs > 0u ? " (" + Proto.FromUnix(a.StartTs).ToString("yyyy-MM-dd HH:mm:ss", IC) + ")" : "")
+                    + (a.StartTs > 0 ? " (" + Proto.FromUnix(a.StartTs).ToString("yyyy-MM-dd HH:mm:ss", IC) + ")" : "")
                     + "\ttemp=" + Proto.N(a.Temp) + "\r\n");
             } catch {
             }
