@@ -396,7 +396,7 @@ partial class MainForm : Form {
         side.Controls.Add(dview);
         side.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 4, BackColor = Theme.Red });
 
-        // The toolbar bar docks at the top first, then the hint takes the bottom and side
+        // The toolbar docks at the top first, then the hint takes the bottom and side
         // the starting edge, and leftArea fills the remaining centre.
         tScan.Controls.Add(leftArea);
         tScan.Controls.Add(side);
