@@ -62,8 +62,8 @@ namespace MiviVo
                     if (r.Hum >= 0) d.Cells[y, 4].Value = r.Hum;
                     if (cHi > 0) d.Cells[y, cHi].Value = hi.Value;
                     if (cLo > 0) d.Cells[y, cLo].Value = lo.Value;
-                    // Same test as the HTML report: strictly beyond a limit is out of range.
-                    if ((hi != null && r.Temp > hi) || (lo != null && r.Temp < lo)) d.Cells[y, 3].Style.Font.Color.SetColor(Red);
+                    // DevParams.Temp, as in the HTML report: strictly beyond a limit is out of range.
+                    if (p != null && p.Temp(r.Temp, fahr).Outside) d.Cells[y, 3].Style.Font.Color.SetColor(Red);
                 }
                 d.Column(1).Width = 7; d.Column(2).Width = 18; for (int c = 3; c <= hdr.Count; c++) d.Column(c).Width = 12;
                 d.View.FreezePanes(2, 1);

@@ -184,8 +184,7 @@ namespace MiviVo
         {
             if (x == null || !x.HasData) return null;
             DevParams p;
-            double c = x.Fahr ? (x.Temp - 32) * 5 / 9 : x.Temp;
-            return x.AlarmBits != 0 || prmOf.TryGetValue(x.Addr, out p) && p.Temp(c).Outside;
+            return x.AlarmBits != 0 || prmOf.TryGetValue(x.Addr, out p) && p.Temp(x.Temp, x.Fahr).Outside;
         }
 
         void AddInfo(string k, string v) { lvInfo.Items.Add(new ListViewItem(new[] { k, v ?? "" })); }

@@ -424,10 +424,10 @@ namespace MiviVo
                 bool fahr = s.Unit.Contains("F");
                 double? hiC = p != null && p.HiF10 != null ? (double?)p.InUnit(p.HiF10.Value, fahr) : null;
                 double? loC = p != null && p.LoF10 != null ? (double?)p.InUnit(p.LoF10.Value, fahr) : null;
-                // A reading is out of range only when it lies strictly beyond a limit, so a
-                // reading equal to the limit counts as in range. The table below uses the same
-                // test per row.
-                int viol = recs.Count(r => (hiC != null && r.Temp > hiC) || (loC != null && r.Temp < loC));
+                // DevParams.Temp, as in the grid: a reading is out of range only when it lies
+                // strictly beyond a limit, so one equal to the limit is in range. The table below
+                // uses the same test per row.
+                int viol = recs.Count(r => p != null && p.Temp(r.Temp, fahr).Outside);
                 // Humidity statistics use only readings with a value (Hum >= 0), so missing
                 // humidity does not drag the range or the average toward -1.
                 var hums = recs.Where(r => r.Hum >= 0).Select(r => (double)r.Hum).ToList();
@@ -447,7 +447,7 @@ namespace MiviVo
                 sb.Append("<h2>").Append(E(L.T("زمان", "Time"))).Append(" · ").Append(E(L.T("دما", "Temp"))).Append(" · ").Append(E(L.T("رطوبت", "Humidity"))).Append("</h2><div><table><tr><th>#</th><th>").Append(E(L.T("زمان", "Time"))).Append("</th><th>").Append(E(L.T("دما", "Temp"))).Append(" (").Append(E(s.Unit)).Append(")</th><th>").Append(E(L.T("رطوبت", "Humidity"))).Append(" %</th></tr>");
                 foreach (var r in recs)
                 {
-                    bool o = (hiC != null && r.Temp > hiC) || (loC != null && r.Temp < loC);
+                    bool o = p != null && p.Temp(r.Temp, fahr).Outside;
                     // Row numbers are Index + 1. Temperature cells beyond a limit get the 'over'
                     // class, and missing humidity shows as a dash.
                     sb.Append("<tr><td>").Append(r.Index + 1).Append("</td><td>").Append(E(Proto.Fmt(r.Time))).Append("</td><td").Append(o ? " class='over'" : "").Append(">").Append(Proto.N(r.Temp)).Append("</td><td>").Append(r.Hum >= 0 ? r.Hum.ToString(IC) : "—").Append("</td></tr>");
